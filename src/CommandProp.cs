@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using jp.or.telredor.ebidfw.common.utility.environment;
-using jp.or.telredor.ebidfw.ebshare;
 using jp.or.telredor.ebidfw.relay;
 using jp.or.telredor.ebidfw.relay.ui;
 

@@ -15,6 +15,7 @@ using Org.BouncyCastle.Security;
 using Org.BouncyCastle.X509;
 
 using System.Runtime.InteropServices;
+using X509Certificate = System.Security.Cryptography.X509Certificates.X509Certificate;
 
 namespace jp.or.telredor.ebidfw.relay
 {
@@ -55,7 +56,7 @@ namespace jp.or.telredor.ebidfw.relay
             // refer to its private key.
             rsa.PersistKeyInCsp = true; // 発行済みのpfx証明書有効期限切れ
 
-            certificate.PrivateKey = rsa;
+            certificate = certificate.CopyWithPrivateKey(rsa);
 
             byte[] raw = certificate.Export(X509ContentType.Pfx, password);
 
@@ -114,7 +115,7 @@ namespace jp.or.telredor.ebidfw.relay
             var root = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
             root.Open(OpenFlags.ReadWrite);
 
-            foreach (var cert2 in root.Certificates)
+            foreach (var cert2 in new X509Certificate2Collection(root.Certificates))
             {
                 // A store entry counts as this program's certificate only when its subject
                 // contains all four of these substrings; any other certificate in the store is

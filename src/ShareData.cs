@@ -15,7 +15,6 @@ using jp.or.telredor.ebidfw.relay.command.model;
 using System.Threading;
 using CoreRelay.Properties;
 using System.Web;
-using CoreRelay.command;
 using jp.co.caltetix.ome.component.utility;
 
 namespace jp.or.telredor.ebidfw.relay

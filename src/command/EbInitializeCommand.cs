@@ -5,7 +5,6 @@ using jp.or.telredor.ebidfw.common.utility.crypto;
 using jp.or.telredor.ebidfw.relay.command.model;
 using jp.or.telredor.ebidfw.relay.exception;
 using jp.or.telredor.ebidfw.relay.util;
-using jp.or.telredor.ebidfw.relay.util.cache;
 using log4net;
 using jp.co.caltetix.ome.component.utility;
 

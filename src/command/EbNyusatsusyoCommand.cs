@@ -6,15 +6,12 @@ using System.Xml;
 
 using log4net;
 
-using jp.@or.telredor.ebidfw.common.clientapi;
 using jp.@or.telredor.ebidfw.common.exception;
 using jp.@or.telredor.ebidfw.common.utility;
 using jp.@or.telredor.ebidfw.common.utility.crypto;
 using jp.@or.telredor.ebidfw.common.utility.xml;
-using jp.@or.telredor.ebidfw.common.valueobject;
 using jp.@or.telredor.ebidfw.relay.command.model;
 using jp.@or.telredor.ebidfw.relay.exception;
-using jp.@or.telredor.ebidfw.relay.log;
 using jp.@or.telredor.ebidfw.relay.util;
 
 using jp.co.caltetix.ome.component.utility;

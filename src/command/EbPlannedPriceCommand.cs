@@ -9,7 +9,6 @@ using jp.or.telredor.ebidfw.common.utility.xml;
 using jp.or.telredor.ebidfw.relay.command.model;
 using jp.or.telredor.ebidfw.relay.exception;
 using jp.or.telredor.ebidfw.relay.util;
-using jp.or.telredor.ebidfw.relay.util.cache;
 using log4net;
 using jp.co.caltetix.ome.component.utility;
 using Encoder = jp.or.telredor.ebidfw.common.utility.Encoder;

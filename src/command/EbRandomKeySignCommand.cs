@@ -3,12 +3,10 @@ using System.Text;
 
 using jp.@or.telredor.ebidfw.common.utility;
 using jp.@or.telredor.ebidfw.relay.command.model;
-using jp.@or.telredor.ebidfw.relay.command.exception;
 using jp.@or.telredor.ebidfw.relay.util;
 using jp.@or.telredor.ebidfw.relay.exception;
 using jp.co.caltetix.ome.component.utility;
 
-using jp.@or.telredor.ebidfw.relay.view;
 
 namespace jp.@or.telredor.ebidfw.relay.command {
 

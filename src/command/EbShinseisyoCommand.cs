@@ -9,11 +9,9 @@ using jp.@or.telredor.ebidfw.common.exception;
 using jp.@or.telredor.ebidfw.common.utility.xml;
 using jp.@or.telredor.ebidfw.common.utility.crypto;
 using jp.@or.telredor.ebidfw.relay.command.model;
-using jp.@or.telredor.ebidfw.relay.command.exception;
 using jp.@or.telredor.ebidfw.relay.util;
 using jp.@or.telredor.ebidfw.relay.exception;
 using jp.co.caltetix.ome.component.utility;
-using jp.@or.telredor.ebidfw.relay.environment;
 
 using Encoder = jp.@or.telredor.ebidfw.common.utility.Encoder;
 

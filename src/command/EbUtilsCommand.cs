@@ -8,12 +8,10 @@ using System.Threading;
 using jp.or.telredor.ebidfw.relay.util;
 using jp.co.caltetix.ome.component.utility;
 using jp.or.telredor.ebidfw.relay.exception;
-using jp.or.telredor.ebidfw.magic.applet.applipsrelay;
 using jp.or.telredor.ebidfw.common.utility;
 using jp.or.telredor.ebidfw.common.exception;
 using jp.or.telredor.ebidfw.relay.command.model;
 using jp.or.telredor.ebidfw.common.utility.crypto;
-using jp.or.telredor.ebidfw.common.service.info;
 
 namespace jp.or.telredor.ebidfw.relay.command
 {

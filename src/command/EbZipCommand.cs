@@ -1,8 +1,6 @@
 using log4net;
-using vellanex.ome.component.utility;
 using jp.or.telredor.ebidfw.relay.command.model;
 using jp.or.telredor.ebidfw.relay.exception;
-using jp.or.telredor.ebidfw.relay.service;
 using jp.or.telredor.ebidfw.relay.util;
 using System;
 using System.IO;

@@ -7,7 +7,6 @@ using System.Xml;    //  XML書式化のため。
 using System.Xml.Serialization;  //  XMLシリアライズ、逆シリアライズのため。
 using System.IO;     //  ファイル操作のため。
 
-using jp.or.telredor.ebidfw.util;
 using CoreRelay;
 using CoreRelay.Properties;
 

@@ -1,5 +1,3 @@
-using jp.or.telredor.ebidfw.relay.controller;
-using jp.or.telredor.ebidfw.relay.dideu;
 using jp.or.telredor.ebidfw.relay.exception;
 using System;
 using System.ComponentModel;
@@ -182,7 +180,7 @@ namespace jp.or.telredor.ebidfw.relay.ui
             }
 
             // ログ出力先のフォルダをエクスプローラで開く
-            System.Diagnostics.Process.Start(System.IO.Path.GetDirectoryName(
+            System.Diagnostics.Process.Start("explorer.exe", System.IO.Path.GetDirectoryName(
                 fileApp.File));
         }
 

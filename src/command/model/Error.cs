@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.Serialization;
-using jp.or.telredor.ebidfw.relay.command.manager;
 
 namespace jp.or.telredor.ebidfw.relay.command.model
 {
