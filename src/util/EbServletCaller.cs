@@ -8,11 +8,6 @@ using System.Web;
 
 namespace jp.or.telredor.ebidfw.relay.util
 {
-    public interface IHttpWebRequestFactory
-    {
-        HttpWebRequest Create(Uri uri);
-    }
-
     public class DefaultHttpWebRequestFactory: IHttpWebRequestFactory
     {
         public HttpWebRequest Create(Uri uri)

@@ -36,11 +36,16 @@ namespace CoreRelay.Tests
 		public string CertDir => Path.Combine(Root, "User", "ebid", "CoreRelay", "cert");
 		public string FileManagerLog => Path.Combine(Root, "file-manager.log");
 		public string Origin => "https://localhost:" + SslPort;
+		/// <summary>The trusted test CA and the card it issued, in the reader from the start.</summary>
+		public readonly Card Ca;
+		public readonly Card User;
 
 		public ProgramFixture()
 		{
 			SslPort = FreePort();
 			Root = Install(Path.Combine(Path.GetTempPath(), "corerelay-tests-" + Guid.NewGuid().ToString("N")), SslPort);
+			Ca = Card.TrustedCa(WrapperDir, "CN=テスト認証局,O=Test CA,C=JP");
+			User = Ca.IssueCard(WrapperDir, "CN=入札 太郎,O=テスト建設,C=JP");
 			new Thread(() => Program.Main(new string[0])) { IsBackground = true }.Start();
 			WaitUntil(() => Listens(SslPort), 180, "the HTTPS server did not start");
 		}
@@ -150,6 +155,21 @@ namespace CoreRelay.Tests
 			return icon.ContextMenuStrip.Items;
 		}
 
+		/// <summary>Opens a session and initializes it as a page does first (CreateProperties), with the given myApps lines.</summary>
+		public WsClient Session(string codebase = "https://ebid.example.jp/app/", string myApps = "", string algorithm = "", string crls = "")
+		{
+			WsClient client = Open(codebase);
+			StringValue ret = WebSocketMessageBase.JsonDecode<StringValue>(client.Call("EbInitializeCommand", "CreateProperties",
+				Base64(crls), Base64(algorithm), Base64(myApps), "true", "true"));
+			Assert.Equal("ok", ret.IsRet());
+			return client;
+		}
+
+		public static string Base64(string text)
+		{
+			return Convert.ToBase64String(Encoding.UTF8.GetBytes(text));
+		}
+
 		/// <summary>Runs a tray menu item as a click on it would, on a thread with its own message loop.</summary>
 		public static void ClickTrayItem(string text)
 		{
@@ -204,7 +224,7 @@ namespace CoreRelay.Tests
 
 		public static void Press(Form form, string button)
 		{
-			form.Invoke((Action)(() => ((Button)form.Controls.Find(button, true)[0]).PerformClick()));
+			form.BeginInvoke((Action)(() => ((Button)form.Controls.Find(button, true)[0]).PerformClick()));
 		}
 	}
 

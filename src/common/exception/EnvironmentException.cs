@@ -1,7 +1,6 @@
 using System;
-using jp.or.telredor.ebidfw.common.exception;
 
-namespace jp.or.telredor.ebidfw.common.utility.environment
+namespace jp.or.telredor.ebidfw.common.exception
 {
     /// <summary>
     /// 環境情報の取得に失敗した場合の例外<br/>
