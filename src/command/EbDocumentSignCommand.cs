@@ -13,6 +13,7 @@ using jp.or.telredor.ebidfw.relay.command;
 using jp.or.telredor.ebidfw.relay.command.model;
 using jp.or.telredor.ebidfw.relay.exception;
 using jp.or.telredor.ebidfw.relay.util;
+using jp.co.caltetix.ome.component.utility;
 using log4net;
 
 namespace jp.or.telredor.ebidfw.relay.command

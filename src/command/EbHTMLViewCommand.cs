@@ -89,7 +89,7 @@ namespace jp.or.telredor.ebidfw.relay.command
 
 					case 5:
 					{
-						retObject.SetRet(ReplaceWord(buff, keys, vals, sep));
+						retObject.SetRet(ReplaceWord(buff, sep, keys, vals));
 						break;
 					}
 				}

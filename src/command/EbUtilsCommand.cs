@@ -433,6 +433,8 @@ namespace jp.or.telredor.ebidfw.relay.command
 
         public BooleanValue ShowLocalDocument(ShareData argShareData)
         {
+            LoadShowApplicationName(EnvShowApplicationName, argShareData);
+            System.Diagnostics.Process.Start(apName, argShareData.Req.GetArgs()[0]);
             BooleanValue booleanValue = new BooleanValue();
             booleanValue.SetArgs(argShareData.Req.GetArgs());
             booleanValue.SetCallback(argShareData.Req.GetCallback());

@@ -2,6 +2,7 @@ using log4net;
 using jp.or.telredor.ebidfw.relay.command.model;
 using jp.or.telredor.ebidfw.relay.exception;
 using jp.or.telredor.ebidfw.relay.util;
+using jp.co.caltetix.ome.component.utility;
 using System;
 using System.IO;
 using System.Linq;

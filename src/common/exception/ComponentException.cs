@@ -18,5 +18,13 @@ namespace jp.or.telredor.ebidfw.common.exception
         public ComponentException(string argMessage, string argClassName, int argErrorCode, Exception argException) : base(argMessage, argClassName, argErrorCode, argException)
         {
         }
+
+        /// <summary>
+        /// 詳細な例外（原因の例外、無ければ自身）を取得する
+        /// </summary>
+        public Exception GetDetailException()
+        {
+            return InnerException ?? this;
+        }
     }
 }
