@@ -165,6 +165,17 @@ namespace CoreRelay.Tests
 			return client;
 		}
 
+		public static T Decode<T>(string json)
+		{
+			return WebSocketMessageBase.JsonDecode<T>(json);
+		}
+
+		/// <summary>Answers the program's error message box with OK and gives its text.</summary>
+		public static string ErrorDialog()
+		{
+			return Answer(WaitForm("電子入札補助アプリ"), DialogResult.OK);
+		}
+
 		public static string Base64(string text)
 		{
 			return Convert.ToBase64String(Encoding.UTF8.GetBytes(text));

@@ -8,6 +8,7 @@ using System.Windows.Forms;
 using System.Xml;
 using jp.or.telredor.ebidfw.relay.command.model;
 using Xunit;
+using static CoreRelay.Tests.ProgramFixture;
 
 namespace CoreRelay.Tests
 {
@@ -20,11 +21,6 @@ namespace CoreRelay.Tests
 		public SigningTests(ProgramFixture program)
 		{
 			this.program = program;
-		}
-
-		private static T Decode<T>(string json)
-		{
-			return WebSocketMessageBase.JsonDecode<T>(json);
 		}
 
 		/// <summary>The XML document of a Base64 answer, its signatures checked against the card's certificate.</summary>
@@ -41,11 +37,6 @@ namespace CoreRelay.Tests
 				Assert.True(signed.CheckSignature());
 			}
 			return document;
-		}
-
-		private static string ErrorDialog()
-		{
-			return ProgramFixture.Answer(ProgramFixture.WaitForm("電子入札補助アプリ"), DialogResult.OK);
 		}
 
 		[Fact]

@@ -9,6 +9,7 @@ using System.Windows.Forms;
 using System.Xml;
 using jp.or.telredor.ebidfw.relay.command.model;
 using Xunit;
+using static CoreRelay.Tests.ProgramFixture;
 
 namespace CoreRelay.Tests
 {
@@ -21,16 +22,6 @@ namespace CoreRelay.Tests
 		public UtilsTests(ProgramFixture program)
 		{
 			this.program = program;
-		}
-
-		private static T Decode<T>(string json)
-		{
-			return WebSocketMessageBase.JsonDecode<T>(json);
-		}
-
-		private static string ErrorDialog()
-		{
-			return ProgramFixture.Answer(ProgramFixture.WaitForm("電子入札補助アプリ"), DialogResult.OK);
 		}
 
 		/// <summary>Files as the page names them: Windows paths joined with '/'.</summary>
