@@ -7,7 +7,7 @@ cd "$(dirname "$0")"
 ROOT="$PWD"
 RUN="${CORERELAY_RUN:-$ROOT/run}"
 dotnet build Security.sln -nologo -v q
-export PROGRAMDATA="$RUN/ProgramData" USERPROFILE="$RUN/User" MONO_IOMAP=all
+export PROGRAMDATA="$RUN/ProgramData" USERPROFILE="$RUN/User" MONO_IOMAP=all MONO_WINFORMS_XIM_STYLE=disabled
 export FILE_MANAGER_LOG="${FILE_MANAGER_LOG:-$RUN/file-manager.log}"
 export PATH="$ROOT/stubs/bin:$PATH"
 APP="$PROGRAMDATA/ebid/CoreRelay"
