@@ -12,6 +12,7 @@ using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using jp.or.telredor.ebidfw.relay.command.model;
+using jp.or.telredor.ebidfw.relay.ui;
 using Xunit;
 using Program = jp.or.telredor.ebidfw.relay.CoreRelay;
 
@@ -170,10 +171,10 @@ namespace CoreRelay.Tests
 			return WebSocketMessageBase.JsonDecode<T>(json);
 		}
 
-		/// <summary>Answers the program's error message box with OK and gives its text.</summary>
+		/// <summary>Answers the program's error message box with OK and gives its text (not the IC card window of the same title).</summary>
 		public static string ErrorDialog()
 		{
-			return Answer(WaitForm("電子入札補助アプリ"), DialogResult.OK);
+			return Answer(WaitForm(f => f.Text == "電子入札補助アプリ" && !(f is PleaseWaitForm)), DialogResult.OK);
 		}
 
 		public static string Base64(string text)
@@ -249,7 +250,8 @@ namespace CoreRelay.Tests
 		public WsClient(int port, string origin, string codebase)
 		{
 			tcp = new TcpClient("127.0.0.1", port);
-			ssl = new SslStream(tcp.GetStream(), false, (a, b, c, d) => true);
+			// an answer that never comes fails the test instead of holding the run
+			ssl = new SslStream(tcp.GetStream(), false, (a, b, c, d) => true) { ReadTimeout = 120000 };
 			ssl.AuthenticateAsClient("localhost");
 			string key = Convert.ToBase64String(Guid.NewGuid().ToByteArray());
 			byte[] request = Encoding.ASCII.GetBytes("GET /?codebase=" + Uri.EscapeDataString(codebase) + " HTTP/1.1\r\nHost: localhost:" + port +
