@@ -56,22 +56,6 @@ namespace CoreRelay.Tests
 			return Convert.ToBase64String(SubjectPublicKeyInfoFactory.CreateSubjectPublicKeyInfo(keys.Public).GetEncoded());
 		}
 
-		/// <summary>The answer's XML, every signature in it checked.</summary>
-		private static XmlDocument Signed(string base64, int signatures)
-		{
-			var document = new XmlDocument { PreserveWhitespace = true };
-			document.LoadXml(Encoding.UTF8.GetString(Convert.FromBase64String(base64)));
-			XmlNodeList found = document.GetElementsByTagName("Signature", SignedXml.XmlDsigNamespaceUrl);
-			Assert.Equal(signatures, found.Count);
-			foreach (XmlElement element in found)
-			{
-				var signed = new SignedXml(document);
-				signed.LoadXml(element);
-				Assert.True(signed.CheckSignature());
-			}
-			return document;
-		}
-
 		private static XmlElement First(XmlNode node, string name)
 		{
 			return (XmlElement)(node is XmlDocument document ? document.GetElementsByTagName(name) : ((XmlElement)node).GetElementsByTagName(name))[0];
@@ -186,7 +170,7 @@ namespace CoreRelay.Tests
 				Task pin = Card.AnswerPin();
 				StringValue bid = Decode<StringValue>(client.Call("EbNyusatsusyoCommand", "Attach", detail, Base64(Frame), Base64(Plain), Key(bidKeys), Key(detailKeys), "1000000", "cb", "false"));
 				pin.Wait();
-				XmlDocument document = Signed(bid.IsRet(), 4);
+				XmlDocument document = SignedDocument(bid.IsRet(), 4);
 				XmlElement part = First(document, "eBidDocumentPart");
 				XmlDocument price = Xml(Open(part, First(document, "eBidSymmKeyPart"), bidKeys));
 				Assert.Equal("1000000", price.GetElementsByTagName("BIDPRICE")[0].InnerText);
@@ -216,7 +200,7 @@ namespace CoreRelay.Tests
 				Task pin = Card.AnswerPin();
 				StringValue bid = Decode<StringValue>(client.Call("EbNyusatsusyoCommand", "Attach2", detail, tei, Base64(Frame), Base64(Plain), Key(bidKeys), Key(detailKeys), "2000", "15", "cb", "false"));
 				pin.Wait();
-				XmlDocument document = Signed(bid.IsRet(), 4);
+				XmlDocument document = SignedDocument(bid.IsRet(), 4);
 				XmlElement part = First(document, "eBidDocumentPart");
 				Assert.Equal("15", Xml(Open(part, First(document, "eBidSymmKeyPart"), bidKeys)).GetElementsByTagName("BIDAMOUNT")[0].InnerText);
 				Assert.Equal("提案値", Unzip(Open(First(part, "eBidAssesmentEncryptedDocument"), First(document, "eBidSymmKeyPart"), bidKeys), "teian.txt"));
@@ -239,7 +223,7 @@ namespace CoreRelay.Tests
 					Task pin = args[0] == "AttachLarge" ? Card.AnswerPin() : Task.CompletedTask;
 					StringValue bid = Decode<StringValue>(client.Call("EbNyusatsusyoCommand", args[0], args.Skip(1).ToArray()));
 					pin.Wait();
-					XmlDocument document = Signed(bid.IsRet(), 4);
+					XmlDocument document = SignedDocument(bid.IsRet(), 4);
 					Assert.Equal(Sha256Hex("大容量"), First(First(document, "eBidDetailPart"), "eBidUnencryptedFingerPrint").InnerText, true);
 					Assert.Equal(args[args.Length - 3], Xml(Open(First(document, "eBidDocumentPart"), First(document, "eBidSymmKeyPart"), bidKeys)).GetElementsByTagName("BIDPRICE")[0].InnerText);
 				}
@@ -257,13 +241,13 @@ namespace CoreRelay.Tests
 				Task pin = Card.AnswerPin();
 				StringValue result = Decode<StringValue>(client.Call("EbShinseisyoCommand", "Attach", a, ve, application, Key(keys), "cb", "false"));
 				pin.Wait();
-				XmlDocument document = Signed(result.IsRet(), 3);
+				XmlDocument document = SignedDocument(result.IsRet(), 3);
 				Assert.Equal("申請", First(document, "NAME").InnerText);
 				XmlElement symmKey = First(document, "eBidSymmKeyPart");
 				Assert.Equal("申請書添付", Unzip(Open(First(document, "eBidApplyAppedix"), symmKey, keys), "shinsei.txt"));
 				Assert.Equal("VE提案", Unzip(Open(First(document, "eBidApplyAppedix2"), symmKey, keys), "ve.txt"));
 
-				document = Signed(Decode<StringValue>(client.Call("EbShinseisyoCommand", "AttachLarge", a, large, application, Key(keys), "cb", "false")).IsRet(), 3);
+				document = SignedDocument(Decode<StringValue>(client.Call("EbShinseisyoCommand", "AttachLarge", a, large, application, Key(keys), "cb", "false")).IsRet(), 3);
 				Assert.Equal(Sha256Hex("大容量"), First(document, "ebidUnencryptedFingerPrint").InnerText, true);
 
 				// without attachments the application is refused unless myApps omits them
@@ -276,7 +260,7 @@ namespace CoreRelay.Tests
 				Task pin = Card.AnswerPin();
 				StringValue result = Decode<StringValue>(client.Call("EbShinseisyoCommand", "AttachLarge", "", large, application, Key(keys), "cb", "false"));
 				pin.Wait();
-				XmlDocument document = Signed(result.IsRet(), 2);
+				XmlDocument document = SignedDocument(result.IsRet(), 2);
 				Assert.Empty(document.GetElementsByTagName("eBidSymmKeyPart"));
 			}
 		}
@@ -298,12 +282,12 @@ namespace CoreRelay.Tests
 				Task pin = Card.AnswerPin();
 				string encrypted = Decode<StringValue>(client.Call("EbPlannedPriceCommand", "EncryptPrice", cardKey, "1000000", "900000", "1", "85", "cb")).IsRet();
 				pin.Wait();
-				XmlDocument document = Signed(encrypted, 2);
+				XmlDocument document = SignedDocument(encrypted, 2);
 				string encKey = First(First(document, "EncryptedKey"), "CipherValue").InnerText;
 				Assert.Equal("1000000,900000,1,85", Decode<StringValue>(client.Call("EbPlannedPriceCommand", "DecryptPrice", encKey, encrypted, "cb")).IsRet());
 
 				encrypted = Decode<StringValue>(client.Call("EbPlannedPriceCommand", "EncryptPrice", cardKey, "500", "", "2", "cb")).IsRet();
-				encKey = First(First(Signed(encrypted, 2), "EncryptedKey"), "CipherValue").InnerText;
+				encKey = First(First(SignedDocument(encrypted, 2), "EncryptedKey"), "CipherValue").InnerText;
 				Assert.Equal("500,,2,", Decode<StringValue>(client.Call("EbPlannedPriceCommand", "DecryptPrice", encKey, encrypted, "cb")).IsRet());
 			}
 		}

@@ -8,9 +8,11 @@ using System.Net;
 using System.Net.Security;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Security.Cryptography.Xml;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
+using System.Xml;
 using jp.or.telredor.ebidfw.relay.command.model;
 using jp.or.telredor.ebidfw.relay.ui;
 using Xunit;
@@ -175,6 +177,22 @@ namespace CoreRelay.Tests
 		public static string ErrorDialog()
 		{
 			return Answer(WaitForm(f => f.Text == "電子入札補助アプリ" && !(f is PleaseWaitForm)), DialogResult.OK);
+		}
+
+		/// <summary>The XML document of a Base64 answer, every signature in it checked.</summary>
+		public static XmlDocument SignedDocument(string base64, int signatures = 1)
+		{
+			var document = new XmlDocument { PreserveWhitespace = true };
+			document.LoadXml(Encoding.UTF8.GetString(Convert.FromBase64String(base64)));
+			XmlNodeList found = document.GetElementsByTagName("Signature", SignedXml.XmlDsigNamespaceUrl);
+			Assert.Equal(signatures, found.Count);
+			foreach (XmlElement element in found)
+			{
+				var signed = new SignedXml(document);
+				signed.LoadXml(element);
+				Assert.True(signed.CheckSignature());
+			}
+			return document;
 		}
 
 		public static string Base64(string text)

@@ -23,22 +23,6 @@ namespace CoreRelay.Tests
 			this.program = program;
 		}
 
-		/// <summary>The XML document of a Base64 answer, its signatures checked against the card's certificate.</summary>
-		private XmlDocument SignedDocument(string base64, int signatures = 1)
-		{
-			var document = new XmlDocument { PreserveWhitespace = true };
-			document.LoadXml(Encoding.UTF8.GetString(Convert.FromBase64String(base64)));
-			XmlNodeList found = document.GetElementsByTagName("Signature", SignedXml.XmlDsigNamespaceUrl);
-			Assert.Equal(signatures, found.Count);
-			foreach (XmlElement element in found)
-			{
-				var signed = new SignedXml(document);
-				signed.LoadXml(element);
-				Assert.True(signed.CheckSignature());
-			}
-			return document;
-		}
-
 		[Fact]
 		public void CreatePropertiesSavesThePropertyFiles()
 		{
