@@ -184,9 +184,7 @@ namespace CoreRelay.Tests
 				Assert.Equal("内訳書", Unzip(zip, "utiwake.txt"));
 
 				// a price over its digit limit is refused before anything is made
-				client.Request("EbNyusatsusyoCommand", "Attach", detail, Base64(Frame), Base64(Plain), Key(bidKeys), Key(detailKeys), "1234567890123", "cb", "false");
-				Assert.Contains("10015", ErrorDialog());
-				Assert.Equal("10015", Decode<Error>(client.Receive()).GetCode());
+				Refused(client, "10015", "EbNyusatsusyoCommand", "Attach", detail, Base64(Frame), Base64(Plain), Key(bidKeys), Key(detailKeys), "1234567890123", "cb", "false");
 			}
 		}
 
@@ -251,9 +249,7 @@ namespace CoreRelay.Tests
 				Assert.Equal(Sha256Hex("大容量"), First(document, "ebidUnencryptedFingerPrint").InnerText, true);
 
 				// without attachments the application is refused unless myApps omits them
-				client.Request("EbShinseisyoCommand", "Attach", "", application, Key(keys), "cb", "false");
-				Assert.Contains("10022", ErrorDialog());
-				Assert.Equal("10022", Decode<Error>(client.Receive()).GetCode());
+				Refused(client, "10022", "EbShinseisyoCommand", "Attach", "", application, Key(keys), "cb", "false");
 			}
 			using (WsClient client = program.Session(myApps: "OmitShinseisyoAttachLarge=true"))
 			{

@@ -82,9 +82,7 @@ namespace CoreRelay.Tests
 		{
 			using (WsClient client = program.Session())
 			{
-				client.Request(Sign, "SignDocument", Document, "");
-				Assert.Contains("10005", ErrorDialog());
-				Assert.Equal("10005", Decode<Error>(client.Receive()).GetCode());
+				Refused(client, "10005", Sign, "SignDocument", Document, "");
 
 				var signed = new XmlDocument { PreserveWhitespace = true };
 				signed.LoadXml(Encoding.UTF8.GetString(Convert.FromBase64String(SignDocument(client))));
@@ -111,9 +109,7 @@ namespace CoreRelay.Tests
 
 				foreach (string method in new[] { "VerifyDocument", "SimpleVerifyDocument" })
 				{
-					client.Request(Sign, method, Altered(signed), "");
-					Assert.Contains("10044", ErrorDialog());
-					Assert.Equal("10044", Decode<Error>(client.Receive()).GetCode());
+					Refused(client, "10044", Sign, method, Altered(signed), "");
 				}
 			}
 		}
@@ -167,9 +163,7 @@ namespace CoreRelay.Tests
 				Assert.StartsWith("署名検証失敗", VerifyDialog()[0]);
 				Assert.Equal("10026", Decode<Error>(client.Receive()).GetCode());
 
-				client.Request(Sign, "VerifyLocalDocument", path + ".missing", "");
-				Assert.Contains("10027", ErrorDialog());
-				Assert.Equal("10027", Decode<Error>(client.Receive()).GetCode());
+				Refused(client, "10027", Sign, "VerifyLocalDocument", path + ".missing", "");
 			}
 		}
 
@@ -196,13 +190,9 @@ namespace CoreRelay.Tests
 					Assert.Contains("<p>金額 1000</p>", Decode<StringValue>(client.Call(Html, "ShowLocalDocument", path, verify, "", "")).IsRet());
 				}
 
-				client.Request(Html, "ShowLocalDocument", Store(Altered(SignDocument(client, false))), "1", "", "");
-				Assert.Contains("10031", ErrorDialog());
-				Assert.Equal("10031", Decode<Error>(client.Receive()).GetCode());
+				Refused(client, "10031", Html, "ShowLocalDocument", Store(Altered(SignDocument(client, false))), "1", "", "");
 
-				client.Request(Html, "ShowLocalDocument", path + ".missing", "0", "", "");
-				Assert.Contains("10032", ErrorDialog());
-				Assert.Equal("10032", Decode<Error>(client.Receive()).GetCode());
+				Refused(client, "10032", Html, "ShowLocalDocument", path + ".missing", "0", "", "");
 			}
 		}
 

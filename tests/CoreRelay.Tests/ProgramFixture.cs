@@ -179,6 +179,14 @@ namespace CoreRelay.Tests
 			return Answer(WaitForm(f => f.Text == "電子入札補助アプリ" && !(f is PleaseWaitForm)), DialogResult.OK);
 		}
 
+		/// <summary>Sends a request that the program refuses: its error box names the code, answered OK, and so does its Error answer.</summary>
+		public static void Refused(WsClient client, string code, string classname, string method, params string[] args)
+		{
+			client.Request(classname, method, args);
+			Assert.Contains(code, ErrorDialog());
+			Assert.Equal(code, Decode<Error>(client.Receive()).GetCode());
+		}
+
 		/// <summary>The XML document of a Base64 answer, every signature in it checked.</summary>
 		public static XmlDocument SignedDocument(string base64, int signatures = 1)
 		{

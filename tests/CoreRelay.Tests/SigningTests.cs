@@ -34,9 +34,7 @@ namespace CoreRelay.Tests
 				Assert.Equal("crl1=none.crl", File.ReadAllText(Path.Combine(folder, "crls.properties")));
 				Assert.True(File.Exists(Path.Combine(folder, "algorithm.properties")));
 
-				client.Request("EbInitializeCommand", "CreateProperties", "", "");
-				Assert.Contains("19999", ErrorDialog());
-				Assert.Equal("19999", Decode<Error>(client.Receive()).GetCode());
+				Refused(client, "19999", "EbInitializeCommand", "CreateProperties", "", "");
 			}
 		}
 
@@ -76,9 +74,7 @@ namespace CoreRelay.Tests
 				Assert.Equal(Error.STATUS_CANCEL_PIN, error.GetStatus());
 				Assert.Equal("10050", error.GetCode());
 
-				client.Request("EbRandomKeySignCommand", "SignRandomKey", "", "R-0004", "", "false", "false");
-				Assert.Contains("10005", ErrorDialog());
-				Assert.Equal("10005", Decode<Error>(client.Receive()).GetCode());
+				Refused(client, "10005", "EbRandomKeySignCommand", "SignRandomKey", "", "R-0004", "", "false", "false");
 			}
 		}
 
@@ -91,9 +87,7 @@ namespace CoreRelay.Tests
 				client.Call("EbRandomKeySignCommand", "SignRandomKey", "", "R-0005", "", "false", "false", "true");
 				pin.Wait();
 				// the second signature is made with the local key, which the policy refuses
-				client.Request("EbRandomKeySignCommand", "SignRandomKey", "", "R-0006", "", "false", "false", "true");
-				Assert.Contains("19999", ErrorDialog());
-				Assert.Equal("19999", Decode<Error>(client.Receive()).GetCode());
+				Refused(client, "19999", "EbRandomKeySignCommand", "SignRandomKey", "", "R-0006", "", "false", "false", "true");
 			}
 		}
 
@@ -117,9 +111,7 @@ namespace CoreRelay.Tests
 		{
 			using (WsClient client = program.Session())
 			{
-				client.Request("EbLoginNameSignCommand", "SignLoginName", "入札 次郎", "");
-				Assert.Contains("10025", ErrorDialog());
-				Assert.Equal("10025", Decode<Error>(client.Receive()).GetCode());
+				Refused(client, "10025", "EbLoginNameSignCommand", "SignLoginName", "入札 次郎", "");
 
 				Task pin = Card.AnswerPin(name: "入札 太郎");
 				client.Call("EbMultiSignedCommand", "InputPinNo");

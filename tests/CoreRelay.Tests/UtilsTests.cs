@@ -45,9 +45,7 @@ namespace CoreRelay.Tests
 				Assert.Equal("2026/12/13 9:5", Decode<StringValue>(client.Call("EbUtilsCommand", "Wareki2seireki", "令和8年12月13日（日） 9時5分", "")).IsRet());
 				Assert.Equal("令和8年", Decode<StringValue>(client.Call("EbUtilsCommand", "Seireki2wareki", "2026/12/13 9:05", "ggge年", "")).IsRet());
 				Assert.Equal("", Decode<StringValue>(client.Call("EbUtilsCommand", "Seireki2wareki", "日付ではない", "")).IsRet());
-				client.Request("EbUtilsCommand", "Wareki2seireki", "2026/12/13 9:05");
-				Assert.Contains("10005", ErrorDialog());
-				Assert.Equal("10005", Decode<Error>(client.Receive()).GetCode());
+				Refused(client, "10005", "EbUtilsCommand", "Wareki2seireki", "2026/12/13 9:05");
 			}
 		}
 
@@ -111,9 +109,7 @@ namespace CoreRelay.Tests
 					Assert.True(signature.CheckSignature());
 				}
 
-				client.Request("EbUtilsCommand", "UploadFilesNoSign", files.Replace("図面.pdf", "無い.pdf"), "");
-				Assert.Contains("10020", ErrorDialog());
-				Assert.Equal("10020", Decode<Error>(client.Receive()).GetCode());
+				Refused(client, "10020", "EbUtilsCommand", "UploadFilesNoSign", files.Replace("図面.pdf", "無い.pdf"), "");
 			}
 		}
 
@@ -183,9 +179,7 @@ namespace CoreRelay.Tests
 				Assert.False(File.Exists(path));
 				Assert.True(File.Exists(second));
 
-				client.Request("EbUtilsCommand", "FileCopy", "../outside.xml", ProgramFixture.Base64("<c/>"));
-				Assert.Contains("19999", ErrorDialog());
-				Assert.Equal("19999", Decode<Error>(client.Receive()).GetCode());
+				Refused(client, "19999", "EbUtilsCommand", "FileCopy", "../outside.xml", ProgramFixture.Base64("<c/>"));
 			}
 		}
 	}
