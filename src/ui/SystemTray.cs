@@ -2,6 +2,7 @@ using jp.or.telredor.ebidfw.relay.exception;
 using System;
 using System.ComponentModel;
 using System.Drawing;
+using System.Threading;
 using System.Windows.Forms;
 
 namespace jp.or.telredor.ebidfw.relay.ui
@@ -12,13 +13,15 @@ namespace jp.or.telredor.ebidfw.relay.ui
     public class SystemTray
     {
         private TrayMenu trayMenu;
+        private SynchronizationContext trayContext;
 
         /// <summary>
         /// Throws NullReferenceException if called before TrayDisp has created the menu.
+        /// The menu is closed on the tray thread, which owns its NotifyIcon; this call waits for it.
         /// </summary>
         public void Close()
         {
-            trayMenu.Close();
+            trayContext.Send(state => trayMenu.Close(), null);
         }
 
         [STAThread]
@@ -26,6 +29,7 @@ namespace jp.or.telredor.ebidfw.relay.ui
         {
             // The menu must be built on this thread before the loop starts, because its NotifyIcon
             // belongs to the thread that runs Application.Run.
+            trayContext = new WindowsFormsSynchronizationContext();
             trayMenu = new TrayMenu();
 
             // Application.Run with no form keeps a message loop alive with no window, so the tray

@@ -41,15 +41,28 @@ namespace CoreRelay.Tests
 			string root = Path.Combine(Path.GetTempPath(), "corerelay-exit-" + Guid.NewGuid().ToString("N"));
 			string pfx = Path.Combine(root, "User", "ebid", "CoreRelay", "cert", "CoreRelay.pfx");
 			byte[] first = null;
-			for (int start = 0; start < 2; start++)
+			// a system tray on the display, so that the icon docks as on a desktop
+			using (Process tray = Process.Start(new ProcessStartInfo("trayer") { UseShellExecute = false }))
 			{
-				var info = new ProcessStartInfo("mono", "\"" + ProgramFixture.TestAssembly + "\" \"" + root + "\" " + ProgramFixture.FreePort()) { UseShellExecute = false };
-				using (Process host = Process.Start(info))
+				System.Threading.Thread.Sleep(3000);
+				try
 				{
-					Assert.True(host.WaitForExit(240000), "終了 did not end the program");
-					Assert.Equal(0, host.ExitCode);
+					for (int start = 0; start < 2; start++)
+					{
+						Assert.False(tray.HasExited, "the system tray did not start");
+						var info = new ProcessStartInfo("mono", "\"" + ProgramFixture.TestAssembly + "\" \"" + root + "\" " + ProgramFixture.FreePort()) { UseShellExecute = false };
+						using (Process host = Process.Start(info))
+						{
+							Assert.True(host.WaitForExit(240000), "終了 did not end the program");
+							Assert.Equal(0, host.ExitCode);
+						}
+						first = first ?? File.ReadAllBytes(pfx);
+					}
 				}
-				first = first ?? File.ReadAllBytes(pfx);
+				finally
+				{
+					tray.Kill();
+				}
 			}
 			Assert.Equal(first, File.ReadAllBytes(pfx));
 		}
