@@ -45,24 +45,19 @@ namespace CoreRelay.Tests
 			using (Process tray = Process.Start(new ProcessStartInfo("trayer") { UseShellExecute = false }))
 			{
 				System.Threading.Thread.Sleep(3000);
-				try
+				for (int start = 0; start < 2; start++)
 				{
-					for (int start = 0; start < 2; start++)
+					Assert.False(tray.HasExited, "the system tray did not start");
+					var info = new ProcessStartInfo("mono", "\"" + ProgramFixture.TestAssembly + "\" \"" + root + "\" " + ProgramFixture.FreePort()) { UseShellExecute = false };
+					using (Process host = Process.Start(info))
 					{
-						Assert.False(tray.HasExited, "the system tray did not start");
-						var info = new ProcessStartInfo("mono", "\"" + ProgramFixture.TestAssembly + "\" \"" + root + "\" " + ProgramFixture.FreePort()) { UseShellExecute = false };
-						using (Process host = Process.Start(info))
-						{
-							Assert.True(host.WaitForExit(240000), "終了 did not end the program");
-							Assert.Equal(0, host.ExitCode);
-						}
-						first = first ?? File.ReadAllBytes(pfx);
+						Assert.True(host.WaitForExit(240000), "終了 did not end the program");
+						Assert.Equal(0, host.ExitCode);
 					}
+					first = first ?? File.ReadAllBytes(pfx);
 				}
-				finally
-				{
-					tray.Kill();
-				}
+				// after a failure it ends with the test's display
+				tray.Kill();
 			}
 			Assert.Equal(first, File.ReadAllBytes(pfx));
 		}
