@@ -160,10 +160,11 @@ namespace jp.or.telredor.ebidfw.relay.command
 		///   </param>
         private void Savefile(string filePath, string content)
         {
-            FileStream outStream = new FileStream(filePath, FileMode.Create, FileAccess.Write);
-            byte[] propBuff = System.Convert.FromBase64String(content);
-            outStream.Write(propBuff, 0, propBuff.Length);
-            outStream.Close();
+            using (FileStream outStream = new FileStream(filePath, FileMode.Create, FileAccess.Write))
+            {
+                byte[] propBuff = System.Convert.FromBase64String(content);
+                outStream.Write(propBuff, 0, propBuff.Length);
+            }
         }
 
         /// <summary>

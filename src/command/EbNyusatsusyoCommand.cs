@@ -1406,7 +1406,8 @@ namespace jp.@or.telredor.ebidfw.relay.command {
 
             PrintConsole("入札書にデータを挿入しています。");
 
-            DebugPrintln(ClassName + " " + argNodeName + " 挿入前:\n" + Encoding.GetEncoding(EbDefaultCommand.DefaultEnc).GetString(argXmlDoc));
+            // The document may already hold the bid price inserted by the previous call, so it is masked too.
+            DebugPrintln(ClassName + " " + argNodeName + " 挿入前:\n" + "******");
 
             XmlDocument doc = XmlUtils.CreateDocument(argXmlDoc);
 

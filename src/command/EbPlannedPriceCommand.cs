@@ -414,10 +414,10 @@ namespace jp.or.telredor.ebidfw.relay.command
                 // 予定価格XMLデータ
                 // <予定価格>-<調査基準価格>-<調査基準価格区分>-<総合評価加点ポイント>
                 StringBuilder strBuilder = new StringBuilder();
-                strBuilder.Append(CombineXML("plannedPrice", sYoteiKakaku.Trim()));
-                strBuilder.Append(CombineXML("standardPrice", sTyousakKijunKakaku.Trim()));
-                strBuilder.Append(CombineXML("standardPriceType", sChotatsuKubun.Trim()));
-                strBuilder.Append(CombineXML("fiducialValue", strTokkaParam.Trim()));
+                strBuilder.Append(CombineXML("plannedPrice", sYoteiKakaku?.Trim()));
+                strBuilder.Append(CombineXML("standardPrice", sTyousakKijunKakaku?.Trim()));
+                strBuilder.Append(CombineXML("standardPriceType", sChotatsuKubun?.Trim()));
+                strBuilder.Append(CombineXML("fiducialValue", strTokkaParam?.Trim()));
 
                 string strDoc = CombineXML("DOCUMENT", strBuilder.ToString());
                 DebugPrintln(EbPlannedPriceCommand.ClassName + " strDoc=[******]");

@@ -470,8 +470,7 @@ namespace jp.or.telredor.ebidfw.relay.command
             // Resetting the flag lets the next call wait again. Overlapping calls share isResult,
             // fileName and fileSize.
             isResult = false;
-            // The result is "path|size". A cancelled dialog gives an empty path and keeps the
-            // fileSize from the previous selection.
+            // The result is "path|size". A cancelled dialog gives an empty path and size 0.
             stringVal.SetRet(fileName + "|" + fileSize);
             return stringVal;
         }
@@ -525,6 +524,7 @@ namespace jp.or.telredor.ebidfw.relay.command
                     else
                     {
                         fileName = "";
+                        fileSize = 0;
                     }
                     ofd.Dispose();
                 }

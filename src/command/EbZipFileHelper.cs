@@ -336,7 +336,17 @@ namespace jp.or.telredor.ebidfw.relay.command
             {
                 //ファイルのサイズ分だけ読み込む
                 byte[] fileBytes = new byte[fileStream.Length];
-                fileStream.Read(fileBytes, 0, fileBytes.Length);
+                // Read may return fewer bytes than asked for, so it is called until the array is full.
+                int readSize = 0;
+                while (readSize < fileBytes.Length)
+                {
+                    int count = fileStream.Read(fileBytes, readSize, fileBytes.Length - readSize);
+                    if (count == 0)
+                    {
+                        break;
+                    }
+                    readSize += count;
+                }
                 //ゼロ添付だとはじく
                 if (fileBytes != null && fileBytes.Length == 0)
                 {

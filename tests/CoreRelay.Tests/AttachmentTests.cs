@@ -285,6 +285,11 @@ namespace CoreRelay.Tests
 				encrypted = Decode<StringValue>(client.Call("EbPlannedPriceCommand", "EncryptPrice", cardKey, "500", "", "2", "cb")).IsRet();
 				encKey = First(First(SignedDocument(encrypted, 2), "EncryptedKey"), "CipherValue").InnerText;
 				Assert.Equal("500,,2,", Decode<StringValue>(client.Call("EbPlannedPriceCommand", "DecryptPrice", encKey, encrypted, "cb")).IsRet());
+
+				// a planned price the page leaves out (null) leaves only its field empty
+				encrypted = Decode<StringValue>(client.Call("EbPlannedPriceCommand", "EncryptPrice", cardKey, null, "900000", "1", "cb")).IsRet();
+				encKey = First(First(SignedDocument(encrypted, 2), "EncryptedKey"), "CipherValue").InnerText;
+				Assert.Equal(",900000,1,", Decode<StringValue>(client.Call("EbPlannedPriceCommand", "DecryptPrice", encKey, encrypted, "cb")).IsRet());
 			}
 		}
 	}
