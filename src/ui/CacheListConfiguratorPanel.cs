@@ -53,6 +53,7 @@ namespace jp.or.telredor.ebidfw.relay.ui
         {
             SuspendLayout();
             FormClosing += new FormClosingEventHandler(CacheList_FormClosing);
+            ResumeLayout(false);
         }
 
         private void InitializeListView()
@@ -128,6 +129,7 @@ namespace jp.or.telredor.ebidfw.relay.ui
                 CacheControlRun = false;
                 // Each error path clears the flag itself before disposing the form.
                 Dispose();
+                return;
             } 
 
             // Also reached when the cache folder exists but has no subfolders; the form then stays
@@ -142,7 +144,7 @@ namespace jp.or.telredor.ebidfw.relay.ui
                                    MessageBoxDefaultButton.Button1);
             }
 
-            // Set at the end of every load, including after an error.
+            // Set at the end of every load that did not fail.
             ShowFlag = true;
         }
 

@@ -44,21 +44,32 @@ namespace jp.or.telredor.ebidfw.relay.ui
 
         private string DispString = "";
 
+        /// <summary>フォームの生成を一度に一つにする</summary>
+        private static readonly object formLock = new object();
+
         /// <summary>
         /// コンストラクタ
         /// </summary>
         public MessageDialog()
         {
-            if (ShareData.messageDialogForm == null)
+            lock (formLock)
             {
-                // The form runs its own message loop on this thread, so the caller is never
-                // blocked by the dialog.
-                Thread thr = new Thread(new ThreadStart(this.Disp));
-                thr.Start();
+                if (ShareData.messageDialogForm == null)
+                {
+                    // The form runs its own message loop on a background STA thread, so the caller
+                    // is never blocked by the dialog and the thread does not keep the process alive.
+                    Thread thr = new Thread(new ThreadStart(this.Disp));
+                    thr.IsBackground = true;
+                    thr.SetApartmentState(ApartmentState.STA);
+                    thr.Start();
 
-                // Gives the new thread time to create the form and store it in ShareData before
-                // ClearText below uses it; the form is only created if one does not exist yet.
-                Thread.Sleep(300);
+                    // Waits until the new thread has created the form and its window and stored it
+                    // in ShareData; the form is only created if one does not exist yet.
+                    while (ShareData.messageDialogForm == null)
+                    {
+                        Thread.Sleep(10);
+                    }
+                }
             }
             ClearText();
         }
@@ -97,7 +108,11 @@ namespace jp.or.telredor.ebidfw.relay.ui
         [STAThread]
         public void Disp()
         {
-            ShareData.messageDialogForm = new MessageDialogForm();
+            MessageDialogForm form = new MessageDialogForm();
+            // The window is made on this thread before the form is stored, so calls from other
+            // threads always go through Invoke to this thread's message loop.
+            IntPtr handle = form.Handle;
+            ShareData.messageDialogForm = form;
             // Blocks this thread until the form closes; ShareData keeps pointing at the form after
             // that.
             System.Windows.Forms.Application.Run( ShareData.messageDialogForm );

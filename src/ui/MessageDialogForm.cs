@@ -276,10 +276,13 @@ namespace jp.@or.telredor.ebidfw.relay.ui
 		private void MessageDialogForm_FormClosing(object sender, FormClosingEventArgs e)
 		{
 			// 画面は閉じれないように設定
-			e.Cancel = true;
-			// Closing is always cancelled and the form is only hidden. This applies to Close calls
-			// as well, so the same instance can be shown again.
-			this.Visible = false;
+			// A close by the user or by a Close call is cancelled and the form is only hidden, so
+			// the same instance can be shown again; an application exit or a shutdown closes it.
+			if (e.CloseReason == CloseReason.UserClosing)
+			{
+				e.Cancel = true;
+				this.Visible = false;
+			}
 		}
 		#endregion
 

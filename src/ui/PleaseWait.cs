@@ -13,8 +13,8 @@ namespace jp.or.telredor.ebidfw.relay.ui
         {
             get
             {
-                // Until the window thread has created the form, reads give default values (false,
-                // empty text, Manual) and writes are dropped.
+                // The constructor waits for the form, so it is there from then on; without it,
+                // reads give default values (false, empty text, Manual) and writes are dropped.
                 if (ShareData.pleaseWaitForm != null)
                 {
                     return ShareData.pleaseWaitForm.GetVisible();
@@ -102,6 +102,9 @@ namespace jp.or.telredor.ebidfw.relay.ui
             }
         }
 
+        /// <summary>フォームの生成を一度に一つにする</summary>
+        private static readonly object formLock = new object();
+
         /// <summary>
         /// コンストラクタ
         /// </summary>
@@ -109,14 +112,23 @@ namespace jp.or.telredor.ebidfw.relay.ui
         {
             // Only one wait form is ever created; later instances reuse the form already stored in
             // ShareData.
-            if (ShareData.pleaseWaitForm == null)
+            lock (formLock)
             {
-                Thread thr = new Thread(new ThreadStart(this.Disp));
-                thr.Start();
+                if (ShareData.pleaseWaitForm == null)
+                {
+                    // A background STA thread runs the form's message loop and does not keep the
+                    // process alive.
+                    Thread thr = new Thread(new ThreadStart(this.Disp));
+                    thr.IsBackground = true;
+                    thr.SetApartmentState(ApartmentState.STA);
+                    thr.Start();
 
-                // Gives the new thread time to create and store the form. Members below do nothing
-                // while the form is still null.
-                Thread.Sleep(200);
+                    // Waits until the new thread has created and stored the form and its window.
+                    while (ShareData.pleaseWaitForm == null)
+                    {
+                        Thread.Sleep(10);
+                    }
+                }
             }
         }
 
@@ -125,8 +137,7 @@ namespace jp.or.telredor.ebidfw.relay.ui
         /// </summary>
         public void ShowMe()
         {
-            // Like every call here, this is silently skipped if the form does not exist yet, so an
-            // early call is lost rather than queued.
+            // Like every call here, this is skipped if there is no form.
             if (ShareData.pleaseWaitForm != null)
             {
                 ShareData.pleaseWaitForm.ExecuteShowMe();
@@ -160,9 +171,11 @@ namespace jp.or.telredor.ebidfw.relay.ui
         [STAThread]
         public void Disp()
         {
-            // The form is stored before its message loop starts, so other threads can reach it as
-            // soon as this line has run.
-            ShareData.pleaseWaitForm = new PleaseWaitForm();
+            // The form and its window are made on this thread before the form is stored, so calls
+            // from other threads always go through Invoke to this thread's message loop.
+            PleaseWaitForm form = new PleaseWaitForm();
+            IntPtr handle = form.Handle;
+            ShareData.pleaseWaitForm = form;
             // Draws the form once on this thread before Application.Run starts its message loop.
             ShareData.pleaseWaitForm.Refresh();
 

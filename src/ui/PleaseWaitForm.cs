@@ -29,8 +29,8 @@ namespace jp.or.telredor.ebidfw.relay.ui
 			this.ShowInTaskbar = false;
 			this.StartPosition = FormStartPosition.CenterScreen;
 			this.Text = "電子入札補助アプリ";
-			// 画面は閉じれないように設定
-			this.FormClosing += (sender, e) => { e.Cancel = true; this.Visible = false; };
+			// 画面は閉じれないように設定（アプリケーションの終了やシャットダウンでは閉じる）
+			this.FormClosing += (sender, e) => { if (e.CloseReason == CloseReason.UserClosing) { e.Cancel = true; this.Visible = false; } };
 		}
 
 		/// <summary>
