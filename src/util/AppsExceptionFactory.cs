@@ -288,7 +288,7 @@ namespace jp.or.telredor.ebidfw.relay.util
                 if (cause != null && cause is ComponentException) {
                     errorMessage = GetEncryptionMessage((ComponentException)cause, methodType);
                 }
-                else if (messageMap.ContainsKey(causeCode)) {
+                else if (causeCode != null && messageMap.ContainsKey(causeCode)) {
                     errorMessage = messageMap[causeCode];
                 }
 

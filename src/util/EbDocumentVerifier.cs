@@ -267,6 +267,7 @@ namespace jp.or.telredor.ebidfw.relay.util
             Exception throwable = null;
             String throwableMessage = null;
             XmlElement resultElement = null;
+            bool result = false;
             try
             {
                 EbServletCaller ebServletCaller = new EbServletCaller(verifyServletUrlBuff);
@@ -275,7 +276,7 @@ namespace jp.or.telredor.ebidfw.relay.util
                 resultElement = ebServletCaller.SendXml(paramDoc, shareData.Req.GetCookieContainer(uri.Host)).DocumentElement;
                 // A missing or non-boolean "result" element makes Convert throw, which the catch
                 // below records as the failure cause.
-                bool result = Convert.ToBoolean(XmlUtils.GetTextByTagName(resultElement, "result"));
+                result = Convert.ToBoolean(XmlUtils.GetTextByTagName(resultElement, "result"));
                 if (!result)
                 {
                     // An empty exception only marks the failure; the text to show comes from the
@@ -288,8 +289,7 @@ namespace jp.or.telredor.ebidfw.relay.util
             {
                 throwable = e;
             }
-            // This uses the instance field result, not the local parsed from the reply, which is
-            // scoped to the try block.
+            // The certificate's result is the server's verdict, false when the call failed.
             VerifyCertResult verifyCertResult = new VerifyCertResult(result, throwable, argCert);
             verifyCertResult.SetThrowableMessage(throwableMessage);
             return verifyCertResult;

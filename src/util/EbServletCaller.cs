@@ -80,9 +80,13 @@ namespace jp.or.telredor.ebidfw.relay.util
             catch (WebException webException)
             {
                 // On a WebException the error response is kept so its status code goes into the
-                // message below; with no response at all, such as a connection failure, Response
-                // is null and reading the status code throws.
+                // message below; with no response at all, such as a connection failure, the
+                // exception itself is thrown on.
                 httpWebResponse = (HttpWebResponse)webException.Response;
+                if (httpWebResponse == null)
+                {
+                    throw;
+                }
             }
 
             int statusCode = (int)httpWebResponse.StatusCode;
@@ -133,6 +137,8 @@ namespace jp.or.telredor.ebidfw.relay.util
                 {
                     inStream.Close();
                 }
+                // The response is closed on every path, an HTTP error too, so its connection is let go.
+                httpWebResponse.Close();
             }
             return result;
         }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
+using System.Net.Sockets;
 using System.Security.Cryptography.Xml;
 using System.Text;
 using System.Threading.Tasks;
@@ -221,6 +222,35 @@ namespace CoreRelay.Tests
 					Assert.Contains("証明書の有効期間外です。", page);
 					Assert.Equal("10044", Decode<Error>(client.Receive()).GetCode());
 				}
+
+				// a server that drops the connection without an answer: the page tells the network error
+				var dropping = new TcpListener(IPAddress.Loopback, 0);
+				dropping.Start();
+				Task.Run(() =>
+				{
+					using (TcpClient connection = dropping.AcceptTcpClient())
+					{
+						var request = new StreamReader(connection.GetStream(), Encoding.ASCII);
+						int length = 0;
+						for (string line = request.ReadLine(); !string.IsNullOrEmpty(line); line = request.ReadLine())
+						{
+							length = line.StartsWith("Content-Length:", StringComparison.OrdinalIgnoreCase) ? int.Parse(line.Substring(15)) : length;
+						}
+						char[] body = new char[length];
+						for (int read = 0; read < length;)
+						{
+							read += request.Read(body, read, length - read);
+						}
+					}
+				});
+				using (WsClient client = program.Session("http://127.0.0.1:" + ((IPEndPoint)dropping.LocalEndpoint).Port + "/ebid/", "RemoteVerifyMojCertificate=true\nVerifyServletName=verify"))
+				{
+					client.Request(Sign, "VerifyDocument2", SignDocument(client), "R-3");
+					// (Mono's own null reference message has no full stop)
+					Assert.DoesNotContain(new NullReferenceException().Message.TrimEnd('.'), VerifyDialog()[0]);
+					Assert.Equal("10044", Decode<Error>(client.Receive()).GetCode());
+				}
+				dropping.Stop();
 			}
 			finally
 			{
