@@ -27,8 +27,8 @@ namespace jp.or.telredor.ebidfw.relay
         {
             try
             {
-                // The add runs on a pool thread, so the count read right after this method returns
-                // may not include it yet.
+                // The add runs on a pool thread and is waited for, so the count read after this
+                // method returns includes it and a failure reaches the catch below.
                 Task.Run(() =>
                 {
                     webSocketList.Add(new global::CoreRelay.jp.or.telredor.ebidfw.relay.WebSocketStore()
@@ -38,7 +38,7 @@ namespace jp.or.telredor.ebidfw.relay
                     });
                     CoreRelay.logger.Debug("WebSocketリストを追加しました port = " + port);
                     CoreRelay.logger.Debug("WebSocketリストの件数：" + webSocketList.Count);
-                });
+                }).Wait();
             }
             catch (Exception e)
             {
@@ -50,8 +50,9 @@ namespace jp.or.telredor.ebidfw.relay
         {
             try
             {
-                // Removal also runs on a pool thread; IndexOf finds the entry through the equality
-                // that WebSocketStore defines for Wss and Port.
+                // Removal also runs on a pool thread and is waited for; IndexOf finds the entry
+                // through the equality that WebSocketStore defines for Wss and Port, and an entry
+                // that is not in the list (-1) is left alone.
                 Task.Run(() =>
                 {
                     //RemoveAtを使うためにIndexを先に取得
@@ -60,9 +61,12 @@ namespace jp.or.telredor.ebidfw.relay
                         Wss = wss,
                         Port = port
                     });
-                    webSocketList.RemoveAt(index);
+                    if (index >= 0)
+                    {
+                        webSocketList.RemoveAt(index);
+                    }
                     CoreRelay.logger.Debug("WebSocketリストから削除しました。 削除後の件数：" + webSocketList.Count);
-                });
+                }).Wait();
             }
             catch (Exception e)
             {

@@ -38,6 +38,7 @@ namespace jp.or.telredor.ebidfw.relay
 		{
 			SuspendLayout();
 			FormClosing += new FormClosingEventHandler(WhiteListFormClosing);
+			ResumeLayout(false);
 		}
 
 		/// <summary>
