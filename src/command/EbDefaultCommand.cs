@@ -237,7 +237,7 @@ namespace jp.or.telredor.ebidfw.relay.command
 							/////////////////////////////////////////////////////
 							//byteof[^ɑ΂鉿igjێ
 							///////////////////////////////////////////////////
-							case 0:
+							case SignTypeNormal:
 								argShareData.OpenIcCardAccessWindow();
 
 								signedData = encryption.Sign(argData);

@@ -138,7 +138,7 @@ namespace jp.or.telredor.ebidfw.relay.command
 
                 var decSigningElement = this.Decode(signingElement);
 
-                signedBytes = this.Sign(decSigningElement, argShareData, 1);  
+                signedBytes = this.Sign(decSigningElement, argShareData, SignTypeXml);  
                 if (signedBytes == null)
                 {
                     var exFactory = new AppsExceptionFactory();
@@ -599,7 +599,7 @@ namespace jp.or.telredor.ebidfw.relay.command
                 try
                 {
                     String argData2 = null;
-                    if (argSignType == 1)
+                    if (argSignType == SignTypeXml)
                     {
                         argData2 = Encoding.GetEncoding(EbDefaultCommand.DefaultEnc).GetString(
                             XmlUtils.StripXmlHeader(argData));

@@ -96,7 +96,7 @@ namespace jp.or.telredor.ebidfw.relay.command
 					sb.Append("</loginName>");
 					sb.Append("</document>");
 					DebugPrintln("ログイン名署名XML = " + sb.ToString());
-					signedBytes = Sign(Encoding.UTF8.GetBytes(sb.ToString()), argShareData, 1);
+					signedBytes = Sign(Encoding.UTF8.GetBytes(sb.ToString()), argShareData, SignTypeXml);
 					if (signedBytes == null)
 					{
 						DebugPrintln(className + " signedBytes is null");
@@ -164,14 +164,14 @@ namespace jp.or.telredor.ebidfw.relay.command
 					throw eBuilder.CreateAppsRuntimeException();
 				}
 				switch(argSignType) {
-                    case 0:
+                    case SignTypeNormal:
                         signedData = encryption.Sign(argData);
                         break;
-                    case 1:
+                    case SignTypeXml:
 						encryption.GetCryptoMessageSyntax().InitSign(argData);
 						signedData = encryption.GetCryptoMessageSyntax().GetSignedData();
 						break;
-                    case 2:
+                    case SignTypeXmlOriginal:
 						encryption.GetCryptoMessageSyntax().InitSign(argData);
 						if (argId == null)
 						{
@@ -184,7 +184,7 @@ namespace jp.or.telredor.ebidfw.relay.command
 						}
 						signedData = encryption.GetCryptoMessageSyntax().GetOriginalSignedData(argId);
 						break;
-                    case 3:
+                    case SignTypeXmlMulti:
 						encryption.GetCryptoMessageSyntax().InitSign(argData);
 						signedData = encryption.GetCryptoMessageSyntax().GetMultiSignedData();
 						break;

@@ -71,7 +71,7 @@ namespace jp.or.telredor.ebidfw.relay.command
                 //実行担当者署名
                 string encorded = args[0];
                 byte[] signedbytes = null;
-                signedbytes = Sign(Decode(encorded), argShareData, 3);
+                signedbytes = Sign(Decode(encorded), argShareData, SignTypeXmlMulti);
                 if (signedbytes == null)
                 {
                     AppsExceptionFactory aef = new AppsExceptionFactory();
@@ -158,7 +158,7 @@ namespace jp.or.telredor.ebidfw.relay.command
                 //立会担当者署名
                 string encorded = args[0];
                 byte[] signedbytes = null;
-                signedbytes = Sign(Decode(encorded), argShareData, 3);
+                signedbytes = Sign(Decode(encorded), argShareData, SignTypeXmlMulti);
                 if (signedbytes == null)
                 {
                     AppsExceptionFactory aef = new AppsExceptionFactory();

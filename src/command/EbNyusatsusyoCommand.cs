@@ -84,10 +84,10 @@ namespace jp.@or.telredor.ebidfw.relay.command {
                     // Sign type 1 embeds an XML document body without its declaration, and type 2
                     // embeds raw attachment bytes as a BASE64 Attach-file element named by argId.
                     // Any other type is rejected before an envelope is built.
-                    if (argSignType == 1) {
+                    if (argSignType == SignTypeXml) {
                         objectData = Encoding.GetEncoding(EbDefaultCommand.DefaultEnc).GetString(XmlUtils.StripXmlHeader(argData));
 
-                    } else if (argSignType == 2) {
+                    } else if (argSignType == SignTypeXmlOriginal) {
                         StringBuilder attachXMLSb = new StringBuilder();
                         attachXMLSb.Append("<Attach-file encoding=\"BASE64\" name=\"" + argId + "\">");
                         attachXMLSb.Append(Encoding.GetEncoding(EbDefaultCommand.DefaultEnc).GetString(Encoder.Base64Encode(argData)));
@@ -1064,7 +1064,7 @@ namespace jp.@or.telredor.ebidfw.relay.command {
             this.PrintConsole("入札金額XML文書に署名しています。");
             // The price document is signed before it is encrypted, so the signature is only
             // visible to the holder of the bid private key.
-            byte[] signedBytes = Sign(xmlToEncrypt, argShareData, 1);
+            byte[] signedBytes = Sign(xmlToEncrypt, argShareData, SignTypeXml);
             if (signedBytes == null) {
                 return null;
             }
@@ -1111,7 +1111,7 @@ namespace jp.@or.telredor.ebidfw.relay.command {
             }
 
             this.PrintConsole("入札書XML文書に署名しています。");
-            byte[] signedDoc = Sign(plainDoc, argShareData, 1);
+            byte[] signedDoc = Sign(plainDoc, argShareData, SignTypeXml);
             if (signedDoc == null) {
                 return null;
             }
@@ -1187,7 +1187,7 @@ namespace jp.@or.telredor.ebidfw.relay.command {
             byte[] plainDoc = CombineCommonXML("eBidDetailDocument", argXmlPlainNyusatsusyo, hash, enc, argLargeFileHash);
 
             this.PrintConsole("内訳書XML文書に署名しています。");
-            byte[] signedDoc = Sign(plainDoc, argShareData, 1);
+            byte[] signedDoc = Sign(plainDoc, argShareData, SignTypeXml);
             if (signedDoc == null) {
                 return null;
             }
@@ -1228,7 +1228,7 @@ namespace jp.@or.telredor.ebidfw.relay.command {
 
             // 共通鍵に署名
             this.PrintConsole("共通鍵XML文書に署名しています。");
-            encKey = Sign(encKey, argShareData, 1);
+            encKey = Sign(encKey, argShareData, SignTypeXml);
             if (encKey == null) {
                 return null;
             }

@@ -437,7 +437,7 @@ namespace jp.or.telredor.ebidfw.relay.command
 
                 // (2)XMLデータに署名する
                 byte[] sourceXML = CombineXML("eBidDocument", CombineXML("eBidEncryptedDocument", encData));
-                byte[] sdocByte = Sign(sourceXML, argShareData, 1);
+                byte[] sdocByte = Sign(sourceXML, argShareData, SignTypeXml);
                 if (sdocByte == null)
                 {
                     return ret;
@@ -446,7 +446,7 @@ namespace jp.or.telredor.ebidfw.relay.command
 
                 // (3)暗号化共通鍵に署名する
                 byte[] keyXML = CombineXML("eBidSymmKey", encKeyInfo);
-                byte[] keyByte = Sign(keyXML, argShareData, 1);
+                byte[] keyByte = Sign(keyXML, argShareData, SignTypeXml);
                 if (keyByte == null)
                 {
                     return ret;

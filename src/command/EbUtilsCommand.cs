@@ -57,7 +57,7 @@ namespace jp.or.telredor.ebidfw.relay.command
             else if (argCallBackId.Equals("attach"))
             {
                 // argObject must be a ShareData; otherwise the cast throws InvalidCastException.
-                return Sign(argPackingBytes, (ShareData)argObject, 2, argPackingFileName);
+                return Sign(argPackingBytes, (ShareData)argObject, SignTypeXmlOriginal, argPackingFileName);
             }
             else
             {
@@ -381,7 +381,7 @@ namespace jp.or.telredor.ebidfw.relay.command
                 byte[] signedBytes;
                 byte[] buf = Decode(argDocument);
 
-                signedBytes = Sign(buf, argShareData, 1);
+                signedBytes = Sign(buf, argShareData, SignTypeXml);
 
                 // A null result is reported as a cancelled PIN dialog when that is the status, and
                 // as a null signature otherwise.

@@ -206,7 +206,7 @@ namespace jp.or.telredor.ebidfw.relay.command
             else if (argCallBackId.Equals("Attach"))
             {
                 //署名してそれを返却
-                return Sign(argPackingBytes, (ShareData) argObject, 2, argPackingFileName);
+                return Sign(argPackingBytes, (ShareData) argObject, SignTypeXmlOriginal, argPackingFileName);
             }
             else
             {
