@@ -482,19 +482,19 @@ namespace jp.@or.telredor.ebidfw.relay.command {
                 string aMessage = null;
                 int causeNumber = ze.GetCauseNumber();
                 switch (causeNumber) {
-                    case 1:
+                    case EbZipFileHelper.ErrorFileListIsZero:
                         factory.SetCauseCode(AppsExceptionFactory.ErrorCodeNotSpecifyAttachFile);
                         break;
-                    case 2:
+                    case EbZipFileHelper.ErrorFileAlreadyExit:
                         factory.SetCauseCode(AppsExceptionFactory.ErrorCodeSpecifiedSameAttachFiles);
                         break;
-                    case 5:
+                    case EbZipFileHelper.ErrorFileWithoutExtension:
                         factory.SetCauseCode(AppsExceptionFactory.ErrorCodeSpecifiedFileWithoutExtention);
                         break;
-                    case 6:
+                    case EbZipFileHelper.ErrorFileCharacterWrong:
                         factory.SetCauseCode(AppsExceptionFactory.ErrorCodeWrongFileNameCharacter);
                         break;
-                    case 3:
+                    case EbZipFileHelper.ErrorFileSizeIsZero:
                         // Only the zero-size case names the offending file, so that the user can
                         // tell which attachment was empty.
                         StringBuilder msg = new StringBuilder();

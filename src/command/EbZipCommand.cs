@@ -348,23 +348,23 @@ namespace jp.or.telredor.ebidfw.relay.command
                 switch (message)
                 {
                     //1はファイル指定なし
-                    case 1:
+                    case EbZipFileHelper.ErrorFileListIsZero:
                         factory.SetCauseCode(AppsExceptionFactory.ErrorCodeNotSpecifyAttachFile);
                         break;
                     //2は同じファイルチェック
-                    case 2:
+                    case EbZipFileHelper.ErrorFileAlreadyExit:
                         factory.SetCauseCode(AppsExceptionFactory.ErrorCodeSpecifiedSameAttachFiles);
                         break;
                     //5は拡張子なし
-                    case 5:
+                    case EbZipFileHelper.ErrorFileWithoutExtension:
                         factory.SetCauseCode(AppsExceptionFactory.ErrorCodeSpecifiedFileWithoutExtention);
                         break;
                     //6は文字チェック
-                    case 6:
+                    case EbZipFileHelper.ErrorFileCharacterWrong:
                         factory.SetCauseCode(AppsExceptionFactory.ErrorCodeWrongFileNameCharacter);
                         break;
                     //3はややこしいのでファイル名も表示する
-                    case 3:
+                    case EbZipFileHelper.ErrorFileSizeIsZero:
                         //エラーメッセージを入れ替える
                         StringBuilder sb = new StringBuilder();
                         sb.Append("指定ファイルのサイズが0です。");
@@ -375,7 +375,7 @@ namespace jp.or.telredor.ebidfw.relay.command
                         factory.SetCauseCode(AppsExceptionFactory.ErrorCodeSpecifiedFileSizeIs0);
                         break;
                     //4はnullなので抑制
-                    case 4:
+                    case EbZipFileHelper.ErrorPackingBytesSizeIsNull:
                         return null;
                     default:
                         factory.SetCauseCode(AppsExceptionFactory.ErrorCodeUnknown);
@@ -681,20 +681,20 @@ namespace jp.or.telredor.ebidfw.relay.command
                 int message = exception.GetCauseNumber();
                 switch (message)
                 {
-                    case 1:
+                    case EbZipFileHelper.ErrorFileListIsZero:
                         factory.SetCauseCode(AppsExceptionFactory.ErrorCodeNotSpecifyAttachFile);
                         break;
-                    case 2:
+                    case EbZipFileHelper.ErrorFileAlreadyExit:
                         factory.SetCauseCode(AppsExceptionFactory.ErrorCodeSpecifiedSameAttachFiles);
                         break;
-                    case 5:
+                    case EbZipFileHelper.ErrorFileWithoutExtension:
                         factory.SetCauseCode(AppsExceptionFactory.ErrorCodeSpecifiedFileWithoutExtention);
                         break;
-                    case 6:
+                    case EbZipFileHelper.ErrorFileCharacterWrong:
                         factory.SetCauseCode(AppsExceptionFactory.ErrorCodeWrongFileNameCharacter);
                         break;
                     //3はややこしいのでファイル名も表示する
-                    case 3:
+                    case EbZipFileHelper.ErrorFileSizeIsZero:
                         //エラーメッセージを入れ替える
                         StringBuilder sb = new StringBuilder();
                         sb.Append("指定ファイルのサイズが0です。");
