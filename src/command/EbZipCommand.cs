@@ -344,8 +344,8 @@ namespace jp.or.telredor.ebidfw.relay.command
 
                 string errorMessage = null;
                 //原因メッセージ
-                int message = exception.GetCauseNumber();
-                switch (message)
+                int causeNumber = exception.GetCauseNumber();
+                switch (causeNumber)
                 {
                     //1はファイル指定なし
                     case EbZipFileHelper.ErrorFileListIsZero:
@@ -678,8 +678,8 @@ namespace jp.or.telredor.ebidfw.relay.command
                 factory.SetCause(exception);
 
                 string errorMessage = null;
-                int message = exception.GetCauseNumber();
-                switch (message)
+                int causeNumber = exception.GetCauseNumber();
+                switch (causeNumber)
                 {
                     case EbZipFileHelper.ErrorFileListIsZero:
                         factory.SetCauseCode(AppsExceptionFactory.ErrorCodeNotSpecifyAttachFile);
