@@ -488,12 +488,12 @@ namespace jp.or.telredor.ebidfw.relay.command
             string method = "CheckSize";
 
             //画面に返却する結果
-            StringValue argResult = new StringValue();
+            StringValue result = new StringValue();
             //エラー発生の場合に備えてエラー値を入れておく
-            argResult.SetRet(RetErr);
+            result.SetRet(RetErr);
             //引数とコールバックは画面側へそのまま返す
-            argResult.SetArgs(argShareData.Req.args);
-            argResult.SetCallback(argShareData.Req.callback);
+            result.SetArgs(argShareData.Req.args);
+            result.SetCallback(argShareData.Req.callback);
 
 
             //パラメーター数のチェック
@@ -527,11 +527,11 @@ namespace jp.or.telredor.ebidfw.relay.command
                 string attachfileNames = argShareData.Req.args[0];
 
                 //zipしてみる，args[0]はファイル名
-                EbZipFileHelper helper = Zip("CheckSize", attachfileNames, argResult, argShareData);
+                EbZipFileHelper helper = Zip("CheckSize", attachfileNames, result, argShareData);
                 //nullの場合はそのまま返却
                 if (helper == null)
                 {
-                    return argResult;
+                    return result;
                 }
 
                 long data = helper.GetZipAllSize();
@@ -540,10 +540,10 @@ namespace jp.or.telredor.ebidfw.relay.command
                 PrintConsole("添付資料サイズ算出結果＝[" + data.ToString() + "]");
 
                 //圧縮後のファイルサイズを返却
-                argResult.SetRet(data.ToString());
+                result.SetRet(data.ToString());
                 PrintConsole("添付資料サイズチェック完了", true);
                 //正常終了
-                return argResult;
+                return result;
 
             }
             //想定内の例外はそのまま表示
@@ -611,12 +611,12 @@ namespace jp.or.telredor.ebidfw.relay.command
             string method = "CheckOriginalSize";
 
             //画面に返却する結果
-            StringValue argResult = new StringValue();
+            StringValue result = new StringValue();
             //エラー発生の場合に備えてエラー値を入れておく
-            argResult.SetRet(RetErr);
+            result.SetRet(RetErr);
             //引数とコールバックは画面側へそのまま返す
-            argResult.SetArgs(argShareData.Req.args);
-            argResult.SetCallback(argShareData.Req.callback);
+            result.SetArgs(argShareData.Req.args);
+            result.SetCallback(argShareData.Req.callback);
 
             //パラメーター数のチェック
             if (argShareData.Req.args == null || argShareData.Req.args.Length != 2)
@@ -654,7 +654,7 @@ namespace jp.or.telredor.ebidfw.relay.command
                 PrintConsole("添付資料サイズ算出結果＝[" + data.ToString() + "]");
 
                 //圧縮前のファイルサイズを返却
-                argResult.SetRet(data.ToString());
+                result.SetRet(data.ToString());
 
                 PrintConsole("添付資料サイズチェック完了", true);
 
@@ -663,7 +663,7 @@ namespace jp.or.telredor.ebidfw.relay.command
             catch (EbZipFileHelperException exception)
             {
                 //呼び出し元にエラーを返す
-                argResult.SetRet(RetErr);
+                result.SetRet(RetErr);
 
                 //エラー発生の場合，アプリケーション例外ファクトリーを取得
                 AppsExceptionFactory factory = new AppsExceptionFactory();
@@ -716,7 +716,7 @@ namespace jp.or.telredor.ebidfw.relay.command
             catch (FileNotFoundException exception)
             {
                 //呼び出し元にエラーを返す
-                argResult.SetRet(RetErr);
+                result.SetRet(RetErr);
 
                 //エラー発生の場合，アプリケーション例外ファクトリーを取得
                 AppsExceptionFactory factory = new AppsExceptionFactory();
@@ -740,7 +740,7 @@ namespace jp.or.telredor.ebidfw.relay.command
             catch (IOException exception)
             {
                 //呼び出し元にエラーを返す
-                argResult.SetRet(RetErr);
+                result.SetRet(RetErr);
 
                 //エラー発生の場合，アプリケーション例外ファクトリーを取得
                 AppsExceptionFactory factory = new AppsExceptionFactory();
@@ -779,7 +779,7 @@ namespace jp.or.telredor.ebidfw.relay.command
                 CloseConsole();
             }
 
-            return argResult;
+            return result;
         }
     }
 }
