@@ -309,9 +309,9 @@ namespace jp.or.telredor.ebidfw.relay.command
 								// that then gets signed.
 								SubjectPublicKeyInfo spkInfo = SubjectPublicKeyInfoFactory.CreateSubjectPublicKeyInfo(appletLocalEncryptionUtils.GetPublicKey());
 								Oid spkOid = new Oid(spkInfo.AlgorithmID.Algorithm.Id);
-								AsnEncodedData params_Renamed = new AsnEncodedData(spkOid, spkInfo.AlgorithmID.Parameters.GetEncoded());
+								AsnEncodedData keyParameters = new AsnEncodedData(spkOid, spkInfo.AlgorithmID.Parameters.GetEncoded());
 								AsnEncodedData key = new AsnEncodedData(spkOid, spkInfo.PublicKeyData.GetBytes());
-								PublicKey pubKey = new PublicKey(spkOid, params_Renamed, key);
+								PublicKey pubKey = new PublicKey(spkOid, keyParameters, key);
 								dataWithPublicKey = publicKeyUtils.AddEncodedPublicKeyToRandomSignDocument(argData, pubKey);
 
 								argShareData.OpenIcCardAccessWindow();
@@ -362,9 +362,9 @@ namespace jp.or.telredor.ebidfw.relay.command
 								// pair; this branch never creates one.
 								spkInfo = SubjectPublicKeyInfoFactory.CreateSubjectPublicKeyInfo(appletLocalEncryptionUtils.GetPublicKey());
 								spkOid = new Oid(spkInfo.AlgorithmID.Algorithm.Id);
-								params_Renamed = new AsnEncodedData(spkOid, spkInfo.AlgorithmID.Parameters.GetEncoded());
+								keyParameters = new AsnEncodedData(spkOid, spkInfo.AlgorithmID.Parameters.GetEncoded());
 								key = new AsnEncodedData(spkOid, spkInfo.PublicKeyData.GetBytes());
-								pubKey = new PublicKey(spkOid, params_Renamed, key);
+								pubKey = new PublicKey(spkOid, keyParameters, key);
 								dataWithPublicKey = publicKeyUtils.AddEncodedPublicKeyToRandomSignDocument(argData, pubKey);
 
 								DebugPrintln("アプレット内署名開始.........");
