@@ -1100,7 +1100,7 @@ namespace jp.or.telredor.ebidfw.relay.command
 				if (srcArray != null)
 				{
 					int length = srcArray.Length;
-					srcArray.CopyTo(resultArray, (long)pos);
+					srcArray.CopyTo(resultArray, pos);
 					pos += length;
 				}
 			}
