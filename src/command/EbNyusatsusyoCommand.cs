@@ -1003,9 +1003,7 @@ namespace jp.@or.telredor.ebidfw.relay.command {
                 // 先頭に<?xml version="1.0" encoding="UTF-8"?>付加。
                 buf = AppendXmlHeader(buf);
 
-                byte[] retVal = buf;
-
-                argResult.SetRet(Encode(retVal));
+                argResult.SetRet(Encode(buf));
 
                 return argResult;
 
