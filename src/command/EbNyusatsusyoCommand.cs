@@ -898,8 +898,8 @@ namespace jp.@or.telredor.ebidfw.relay.command {
 
 
                 // 圧縮後ファイル情報を取得する。
-                EbZipFileHelper fh = Zip("Attach", nyusatsusyo, false, result, argShareData);
-                if (fh == null) {
+                EbZipFileHelper utiwakeZip = Zip("Attach", nyusatsusyo, false, result, argShareData);
+                if (utiwakeZip == null) {
                     return result;
                 }
 
@@ -912,8 +912,8 @@ namespace jp.@or.telredor.ebidfw.relay.command {
                     teiHash = GetFileHash(xmlFile, this.isSmallGoods, argShareData);
                 }
 
-                if (fh.GetZipSize() > 0) {
-                    partB = CreatePartB(fh.GetZipBytes(), bytePublicDetail, teiHash, xmlNyusatsusyoText, argShareData);
+                if (utiwakeZip.GetZipSize() > 0) {
+                    partB = CreatePartB(utiwakeZip.GetZipBytes(), bytePublicDetail, teiHash, xmlNyusatsusyoText, argShareData);
 
                     if (partB == null) {
                         return result;
@@ -921,8 +921,8 @@ namespace jp.@or.telredor.ebidfw.relay.command {
                 }
 
                 // 提案値ファイルのZipファイル化
-                EbZipFileHelper fh2 = Zip("Attach", teiFile, false, result, argShareData);
-                if (fh2 == null) {
+                EbZipFileHelper teiZip = Zip("Attach", teiFile, false, result, argShareData);
+                if (teiZip == null) {
                     return result;
                 }
 
@@ -930,7 +930,7 @@ namespace jp.@or.telredor.ebidfw.relay.command {
                 // through the first flag, and CreateSymmKey for each part reads whatever key the
                 // syntax currently holds, so changing this order changes which symmetric key each
                 // part carries.
-                List<byte[]> partA = CreatePartA(fh2.GetZipBytes(), bidPrice, bidAmount, xmlNyusatsusyoClientWaku, bytePublicBidPrice, xmlNyusatsusyoText, argShareData);
+                List<byte[]> partA = CreatePartA(teiZip.GetZipBytes(), bidPrice, bidAmount, xmlNyusatsusyoClientWaku, bytePublicBidPrice, xmlNyusatsusyoText, argShareData);
 
                 if (partA == null) {
                     return result;
