@@ -792,7 +792,7 @@ namespace jp.@or.telredor.ebidfw.relay.command {
             encryption = argShareData.GetUsefulEncryption();
 
             // 変数初期化。
-            string nyusatsusyo = null;
+            string utiwakeFile = null;
             string teiFile = null;
             string xmlFile = null;
             string xmlNyusatsusyoClientWaku = null;
@@ -805,7 +805,7 @@ namespace jp.@or.telredor.ebidfw.relay.command {
             // 返却値データを初期化する。
             StringValue result = new StringValue();
             // データをメンバ変数へ格納する。
-            nyusatsusyo = args[0];
+            utiwakeFile = args[0];
             if (args[1] != null) {
                 teiFile = args[1];
             }
@@ -870,7 +870,7 @@ namespace jp.@or.telredor.ebidfw.relay.command {
                     bidPrice = "";
                 }
                 // 引数情報ログ出力
-                DebugPrintln(ClassName + " 内訳書ファイル名[" + nyusatsusyo + "]");
+                DebugPrintln(ClassName + " 内訳書ファイル名[" + utiwakeFile + "]");
                 if (teiFile != null) {
                     DebugPrintln(ClassName + " 提案値ファイル名[" + teiFile + "]");
                 }
@@ -898,7 +898,7 @@ namespace jp.@or.telredor.ebidfw.relay.command {
 
 
                 // 圧縮後ファイル情報を取得する。
-                EbZipFileHelper utiwakeZip = Zip("Attach", nyusatsusyo, false, result, argShareData);
+                EbZipFileHelper utiwakeZip = Zip("Attach", utiwakeFile, false, result, argShareData);
                 if (utiwakeZip == null) {
                     return result;
                 }
