@@ -823,7 +823,7 @@ namespace jp.@or.telredor.ebidfw.relay.command {
 
             // 許可値チェック 入札
             string[] argsForChkNyusatsuKingaku = null;
-            string errMsg = null;
+            string checkResult = null;
             argsForChkNyusatsuKingaku = new string[2];
             argsForChkNyusatsuKingaku[0] = args[7];
             argsForChkNyusatsuKingaku[1] = "result";
@@ -831,8 +831,8 @@ namespace jp.@or.telredor.ebidfw.relay.command {
             // The price is validated again here no matter what the browser did. A failure stops
             // creation before any file is zipped or encrypted and shows the configured
             // illegal-document message.
-            errMsg = this.CheckNyusatsuKingaku(argsForChkNyusatsuKingaku, argShareData).IsRet();
-            if (errMsg == null || errMsg.Equals("-1")) { // 許可値チェックNG
+            checkResult = this.CheckNyusatsuKingaku(argsForChkNyusatsuKingaku, argShareData).IsRet();
+            if (checkResult == null || checkResult.Equals("-1")) { // 許可値チェックNG
                 AppsExceptionFactory factory = new AppsExceptionFactory();
                 factory.SetErrorMessage(this.illegalDocumentMessage);
                 factory.SetClassCode(ClassCode);
@@ -846,8 +846,8 @@ namespace jp.@or.telredor.ebidfw.relay.command {
             // 許可値チェック 見積
             if (bidAmount != null) {
                 argsForChkNyusatsuKingaku[0] = args[8];
-                errMsg = CheckNyusatsuSuryo(argsForChkNyusatsuKingaku, argShareData).IsRet();
-                if (errMsg == null || errMsg.Equals("-1")) { // 許可値チェックNG
+                checkResult = CheckNyusatsuSuryo(argsForChkNyusatsuKingaku, argShareData).IsRet();
+                if (checkResult == null || checkResult.Equals("-1")) { // 許可値チェックNG
                     AppsExceptionFactory factory = new AppsExceptionFactory();
                     factory.SetErrorMessage(this.illegalDocumentMessage);
                     factory.SetClassCode(ClassCode);
