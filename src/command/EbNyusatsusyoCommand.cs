@@ -1049,8 +1049,8 @@ namespace jp.@or.telredor.ebidfw.relay.command {
                     XmlUtils.SearchVal(XmlUtils.CreateDocument(encTeiData), "CipherValue") + "]");
                 // The digest covers only the decoded CipherValue bytes, not the surrounding
                 // EncryptedData XML. A verifier has to hash the same bytes to get a match.
-                byte[] b = Encoder.Base64Decode(XmlUtils.SearchVal(XmlUtils.CreateDocument(encTeiData), "CipherValue"));
-                teiHashPart = this.encryption.GetDigest2(b);
+                byte[] cipherValue = Encoder.Base64Decode(XmlUtils.SearchVal(XmlUtils.CreateDocument(encTeiData), "CipherValue"));
+                teiHashPart = this.encryption.GetDigest2(cipherValue);
             }
 
             //入札金額の式を作る
@@ -1093,8 +1093,8 @@ namespace jp.@or.telredor.ebidfw.relay.command {
                 hash = new EbMessageDigest();
                 hash.SetDigest(new byte[0]);
             } else {
-                byte[] a = Encoder.Base64Decode(XmlUtils.SearchVal(XmlUtils.CreateDocument(enc), "CipherValue"));
-                hash = encryption.GetDigest2(a);
+                byte[] cipherValue = Encoder.Base64Decode(XmlUtils.SearchVal(XmlUtils.CreateDocument(enc), "CipherValue"));
+                hash = encryption.GetDigest2(cipherValue);
 
                 // This value is returned to the caller as the last element of the result
                 // arguments, as GetReturnArgs shows.
@@ -1176,8 +1176,8 @@ namespace jp.@or.telredor.ebidfw.relay.command {
                 hash = new EbMessageDigest();
                 hash.SetDigest(new byte[0]);
             } else {
-                byte[] b = Encoder.Base64Decode(XmlUtils.SearchVal(XmlUtils.CreateDocument(enc), "CipherValue"));
-                hash = encryption.GetDigest2(b);
+                byte[] cipherValue = Encoder.Base64Decode(XmlUtils.SearchVal(XmlUtils.CreateDocument(enc), "CipherValue"));
+                hash = encryption.GetDigest2(cipherValue);
             }
 
             // The large-file hash is passed only to the breakdown document, never to the price
