@@ -377,20 +377,20 @@ namespace jp.@or.telredor.ebidfw.relay.command {
             //            </DATA>
             //   </APPTEXT>
             // </APPENDIX>
-            MemoryStream msA1 = null;
+            MemoryStream appendixStream = null;
             try {
-                msA1 = new MemoryStream();
+                appendixStream = new MemoryStream();
                 byte[] startPart = Encoding.GetEncoding(DefaultEnc).GetBytes("<APPENDIX><APPTEXT><VIEW></VIEW><DATA>");
                 byte[] endPart = Encoding.GetEncoding(DefaultEnc).GetBytes("</DATA></APPTEXT></APPENDIX>");
-                msA1.Write(startPart, 0, startPart.Length);
-                msA1.Write(encryptedFile, 0, encryptedFile.Length);
-                msA1.Write(endPart, 0, endPart.Length);
+                appendixStream.Write(startPart, 0, startPart.Length);
+                appendixStream.Write(encryptedFile, 0, encryptedFile.Length);
+                appendixStream.Write(endPart, 0, endPart.Length);
 
-                return CombineXML(argTagName, msA1.ToArray());
+                return CombineXML(argTagName, appendixStream.ToArray());
             } finally {
                 try {
-                    if (msA1 != null) {
-                        msA1.Close();
+                    if (appendixStream != null) {
+                        appendixStream.Close();
                     }
                 } catch (IOException) {
                 }
