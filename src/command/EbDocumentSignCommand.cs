@@ -206,7 +206,7 @@ namespace jp.or.telredor.ebidfw.relay.command
             this.PrintConsole("署名検証開始");
             this.PrintConsole(this.GetVerifyCertMessage(argVerifyCert));
 
-            string argDocument = argShareData.Req.GetArgs()[0];
+            string document = argShareData.Req.GetArgs()[0];
             string random = null;
             if (argShareData.Req.GetArgs().Length == 3)
             {
@@ -220,7 +220,7 @@ namespace jp.or.telredor.ebidfw.relay.command
                 result.SetCallback(argShareData.Req.GetCallback());
                 result.SetRet(false);
 
-                var doc = this.Decode(argDocument);
+                var doc = this.Decode(document);
 
                 if (!this.Verify(doc, argShareData, argVerifyCert, random))
                 {
@@ -452,7 +452,7 @@ namespace jp.or.telredor.ebidfw.relay.command
 
         internal string GetCertInfo4Display(X509Certificate2 cert)
         {
-            var out2 = "";
+            var certInfo = "";
 
             if (cert != null)
             {
@@ -487,10 +487,10 @@ namespace jp.or.telredor.ebidfw.relay.command
                 sb.Append("サブジェクト:");
                 sb.Append(subject);
                 sb.Append("\n");
-                out2 = sb.ToString();
+                certInfo = sb.ToString();
             }
 
-            return out2;
+            return certInfo;
         }
 
         internal bool ShowVerifyResult(byte[] argDocument, ShareData argShareData, bool argVerifyCert,
@@ -519,7 +519,7 @@ namespace jp.or.telredor.ebidfw.relay.command
                 var verifier = new EbDocumentVerifier(encryption, argShareData);
                 verifier.Init(-1);
                 argShareData.OpenIcCardAccessWindow();
-                byte[] bobCertificate = encryption.GetCertificate();
+                byte[] certificate = encryption.GetCertificate();
 
                 bool result = false;
                 try
@@ -554,7 +554,7 @@ namespace jp.or.telredor.ebidfw.relay.command
 
                 verifier.ShowDialog(argShareData);
 
-                this.SaveCert(bobCertificate, argShareData);
+                this.SaveCert(certificate, argShareData);
 
                 return result;
             }
@@ -598,10 +598,10 @@ namespace jp.or.telredor.ebidfw.relay.command
             {
                 try
                 {
-                    String argData2 = null;
+                    String objectData = null;
                     if (argSignType == SignTypeXml)
                     {
-                        argData2 = Encoding.GetEncoding(EbDefaultCommand.DefaultEnc).GetString(
+                        objectData = Encoding.GetEncoding(EbDefaultCommand.DefaultEnc).GetString(
                             XmlUtils.StripXmlHeader(argData));
                     }
                     else
@@ -618,7 +618,7 @@ namespace jp.or.telredor.ebidfw.relay.command
                     sb.Append("<?xml version=\"1.0\" encoding=\"" + EbDefaultCommand.DefaultEnc + "\" ?>");
                     sb.Append("<SignedDocument>");
                     sb.Append("<Object>");
-                    sb.Append(argData2);
+                    sb.Append(objectData);
                     sb.Append("</Object>");
                     sb.Append("</SignedDocument>");
 
