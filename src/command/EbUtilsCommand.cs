@@ -377,9 +377,9 @@ namespace jp.or.telredor.ebidfw.relay.command
                 OpenConsole("文書に署名を行います");
                 PrintConsole("文書署名開始");
 
-                string argDocument = argShareData.Req.GetArgs()[0];
+                string document = argShareData.Req.GetArgs()[0];
                 byte[] signedBytes;
-                byte[] buf = Decode(argDocument);
+                byte[] buf = Decode(document);
 
                 signedBytes = Sign(buf, argShareData, SignTypeXml);
 
