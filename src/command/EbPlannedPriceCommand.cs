@@ -279,22 +279,22 @@ namespace jp.or.telredor.ebidfw.relay.command
 
                 // EncryptedDataの取得とXMLデータ化
                 XmlElement encDataElem = XmlUtils.SeekElementByTagName(XmlUtils.CreateDocument(Encoder.Base64Decode(encPrice)), "EncryptedData");
-                XmlDocument strDoc2Doc = XmlUtils.CreateDocument(encryption.GetCryptoMessageSyntax()
+                XmlDocument priceDoc = XmlUtils.CreateDocument(encryption.GetCryptoMessageSyntax()
                     .RestoreEncryptedData(XmlUtils.SerializeXml(encDataElem, DefaultEnc, false), ckey));
 
                 DebugPrintln(ClassName + " 予定価格ＸＭＬ：******");
 
                 // 予定価格
-                sb.Append(XmlUtils.SearchVal(strDoc2Doc, "DOCUMENT", "plannedPrice"));
+                sb.Append(XmlUtils.SearchVal(priceDoc, "DOCUMENT", "plannedPrice"));
                 sb.Append(",");
                 // 調査基準価格
-                sb.Append(XmlUtils.SearchVal(strDoc2Doc, "DOCUMENT", "standardPrice"));
+                sb.Append(XmlUtils.SearchVal(priceDoc, "DOCUMENT", "standardPrice"));
                 sb.Append(",");
                 // 調査基準価格区分
-                sb.Append(XmlUtils.SearchVal(strDoc2Doc, "DOCUMENT", "standardPriceType"));
+                sb.Append(XmlUtils.SearchVal(priceDoc, "DOCUMENT", "standardPriceType"));
                 sb.Append(",");
                 // 総合評価加点ポイント
-                sb.Append(XmlUtils.SearchVal(strDoc2Doc, "DOCUMENT", "fiducialValue"));
+                sb.Append(XmlUtils.SearchVal(priceDoc, "DOCUMENT", "fiducialValue"));
 
                 string dcryptPriceString = sb.ToString();
                 DebugPrintln(ClassName + " 予定価格ＣＳＶ：******");
@@ -442,7 +442,7 @@ namespace jp.or.telredor.ebidfw.relay.command
                 {
                     return ret;
                 }
-                byte[] sdocChtByte = CombineXML("eBidDocumentPart", TrimXmlHeader(sdocByte));
+                byte[] sdocPartByte = CombineXML("eBidDocumentPart", TrimXmlHeader(sdocByte));
 
                 // (3)暗号化共通鍵に署名する
                 byte[] keyXML = CombineXML("eBidSymmKey", encKeyInfo);
@@ -451,9 +451,9 @@ namespace jp.or.telredor.ebidfw.relay.command
                 {
                     return ret;
                 }
-                byte[] keyByteChr = CombineXML("eBidSymmKeyPart", TrimXmlHeader(keyByte));
+                byte[] keyPartByte = CombineXML("eBidSymmKeyPart", TrimXmlHeader(keyByte));
 
-                ret_byte = CombineXML("eBidDocuments", sdocChtByte, keyByteChr);
+                ret_byte = CombineXML("eBidDocuments", sdocPartByte, keyPartByte);
                 if (ret_byte == null)
                 {
                     DebugPrintln("最終結果＝[null]");
