@@ -353,7 +353,7 @@ namespace jp.or.telredor.ebidfw.relay.command
                 throw exBuilder.CreateAppsRuntimeException();
             }
 
-            string strPriceParam = null;
+            string strCallbackParam = null;
             StringValue ret = new StringValue();
             ret.SetRet("");
             ret.SetArgs(argShareData.Req.GetArgs());
@@ -365,11 +365,11 @@ namespace jp.or.telredor.ebidfw.relay.command
                 switch (argShareData.Req.GetArgs().Length)
                 {
                     case 5:
-                        strPriceParam = argShareData.Req.GetArgs()[4];
+                        strCallbackParam = argShareData.Req.GetArgs()[4];
                         break;
                     case 6:
                         strTokkaParam = argShareData.Req.GetArgs()[4];
-                        strPriceParam = argShareData.Req.GetArgs()[5];
+                        strCallbackParam = argShareData.Req.GetArgs()[5];
                         break;
                     default:
                         // 要求パラメータの数が正しくありません。
@@ -402,7 +402,7 @@ namespace jp.or.telredor.ebidfw.relay.command
                 DebugPrintln(EbPlannedPriceCommand.ClassName + " 基準調査価格 ******");
                 DebugPrintln(EbPlannedPriceCommand.ClassName + " 調査基準価格区分 ******");
                 DebugPrintln(EbPlannedPriceCommand.ClassName + " 総合評価ポイント ******");
-                DebugPrintln(EbPlannedPriceCommand.ClassName + " コールバック " + strPriceParam);
+                DebugPrintln(EbPlannedPriceCommand.ClassName + " コールバック " + strCallbackParam);
 
                 // 判定
                 if (String.IsNullOrEmpty(sYoteiKakaku) && String.IsNullOrEmpty(sTyousakKijunKakaku))
