@@ -263,13 +263,13 @@ namespace jp.or.telredor.ebidfw.relay.command
 			return retObject;
 		}
 
-		internal string ReplaceWord(string argBASE64HTML, string argSeparator, string argKeys
+		internal string ReplaceWord(string argHtml, string argSeparator, string argKeys
 			, string argValues)
 		{
 			Type[] paramTypes = new Type[] { typeof(string), typeof(string), typeof(string), 
 				typeof(string) };
 			string methodName = "ReplaceWord";
-			if (argBASE64HTML == null || argSeparator == null || argKeys == null || argValues
+			if (argHtml == null || argSeparator == null || argKeys == null || argValues
 				 == null)
 			{
 				AppsExceptionFactory eBuilder = new AppsExceptionFactory();
@@ -308,7 +308,7 @@ namespace jp.or.telredor.ebidfw.relay.command
 			{
 				dict.Add(keys[i], vals[i]);
 			}
-			string baseHTML = argBASE64HTML;
+			string baseHTML = argHtml;
 			for (int i = 0; i < dict.Count; i++)
 			{
 				KeyValuePair<string, string> kvp = dict.ElementAt(i);
