@@ -397,15 +397,15 @@ namespace jp.or.telredor.ebidfw.relay.command
             foreach (String fileName in argFileList)
             {
                 int point = fileName.LastIndexOf('\\');
-                string menueFileName = fileName.Substring(point + 1);
+                string shortFileName = fileName.Substring(point + 1);
 
                 //ファイル名同士の重複チェック
-                if (searchFileList.Contains(menueFileName.ToUpper()))
+                if (searchFileList.Contains(shortFileName.ToUpper()))
                 {
                     return false;
                 }
                 //名前の登録
-                searchFileList.Add(menueFileName.ToUpper());
+                searchFileList.Add(shortFileName.ToUpper());
             }
             //エラーがなかった場合
             return true;
@@ -422,10 +422,10 @@ namespace jp.or.telredor.ebidfw.relay.command
             foreach (String fileName in argFileList)
             {
                 int point = fileName.LastIndexOf('\\');
-                string menueFileName = fileName.Substring(point + 1);
+                string shortFileName = fileName.Substring(point + 1);
 
                 //拡張子がない場合はfalse返却
-                if (menueFileName.LastIndexOf(".") <= 0 || menueFileName.EndsWith("."))
+                if (shortFileName.LastIndexOf(".") <= 0 || shortFileName.EndsWith("."))
                 {
                     return false;
                 }
@@ -446,9 +446,9 @@ namespace jp.or.telredor.ebidfw.relay.command
                 try
                 {
                     int point = fileName.LastIndexOf('\\');
-                    string menueFileName = fileName.Substring(point + 1);
+                    string shortFileName = fileName.Substring(point + 1);
 
-                    char[] cArray = menueFileName.ToCharArray();
+                    char[] cArray = shortFileName.ToCharArray();
 
                     for (int i = 0; i < cArray.Length; i++)
                     {
