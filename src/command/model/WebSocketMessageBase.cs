@@ -18,11 +18,11 @@ namespace jp.or.telredor.ebidfw.relay.command.model
         /// </summary>
         /// <param name="json">変換したいJson文字列</param>
         /// <returns>事前Type</returns>
-        public static Type JsonDecode<Type>(String json)
+        public static T JsonDecode<T>(String json)
         {
-            var ds = new DataContractJsonSerializer(typeof(Type));
+            var ds = new DataContractJsonSerializer(typeof(T));
             var ms = new MemoryStream(Encoding.UTF8.GetBytes(json));
-            return (Type)ds.ReadObject(ms);
+            return (T)ds.ReadObject(ms);
         }
 
         /// <summary>
