@@ -38,14 +38,14 @@ namespace jp.or.telredor.ebidfw.relay.command
         public StringValue SignOperator(ShareData argShareData)
         {
             Type[] methodObj = { typeof(ShareData) };
-            string methodCode = "SignOperator";
+            string methodName = "SignOperator";
 
             string[] args = argShareData.Req.GetArgs();
             if (args == null)
             {
                 AppsExceptionFactory aef = new AppsExceptionFactory();
                 aef.SetClassCode(classCode);
-                aef.SetMethodCode(methodCodeFactory.GetCode(methodCode, methodObj));
+                aef.SetMethodCode(methodCodeFactory.GetCode(methodName, methodObj));
                 aef.SetPointCode("01");
                 aef.SetCauseCode(AppsExceptionFactory.ErrorCodeParameterIsNull);
                 throw aef.CreateAppsRuntimeException();
@@ -76,7 +76,7 @@ namespace jp.or.telredor.ebidfw.relay.command
                 {
                     AppsExceptionFactory aef = new AppsExceptionFactory();
                     aef.SetClassCode(classCode);
-                    aef.SetMethodCode(methodCodeFactory.GetCode(methodCode, methodObj));
+                    aef.SetMethodCode(methodCodeFactory.GetCode(methodName, methodObj));
                     aef.SetPointCode("02");
                     // A null signature from Sign means either the PIN dialog was cancelled or
                     // signing failed. The status read right after the call decides which cause
@@ -102,7 +102,7 @@ namespace jp.or.telredor.ebidfw.relay.command
             {
                 AppsExceptionFactory aef = new AppsExceptionFactory();
                 aef.SetClassCode(classCode);
-                aef.SetMethodCode(methodCodeFactory.GetCode(methodCode, methodObj));
+                aef.SetMethodCode(methodCodeFactory.GetCode(methodName, methodObj));
                 aef.SetPointCode("03");
                 aef.SetCauseCode(AppsExceptionFactory.ErrorCodeUnknown);
                 aef.SetCause(e);
@@ -127,14 +127,14 @@ namespace jp.or.telredor.ebidfw.relay.command
         public StringValue SignObserver(ShareData argShareData)
         {
             Type[] methodObj = { typeof(ShareData) };
-            string methodCode = "SignObserver";
+            string methodName = "SignObserver";
 
             string[] args = argShareData.Req.GetArgs();
             if (args == null)
             {
                 AppsExceptionFactory aef = new AppsExceptionFactory();
                 aef.SetClassCode(classCode);
-                aef.SetMethodCode(methodCodeFactory.GetCode(methodCode, methodObj));
+                aef.SetMethodCode(methodCodeFactory.GetCode(methodName, methodObj));
                 aef.SetPointCode("01");
                 aef.SetCauseCode(AppsExceptionFactory.ErrorCodeParameterIsNull);
                 throw aef.CreateAppsRuntimeException();
@@ -163,7 +163,7 @@ namespace jp.or.telredor.ebidfw.relay.command
                 {
                     AppsExceptionFactory aef = new AppsExceptionFactory();
                     aef.SetClassCode(classCode);
-                    aef.SetMethodCode(methodCodeFactory.GetCode(methodCode, methodObj));
+                    aef.SetMethodCode(methodCodeFactory.GetCode(methodName, methodObj));
                     aef.SetPointCode("02");
                     aef.SetCauseCode((GetStatus() == StatusPinDialogCancel) ? AppsExceptionFactory.ErrorCodeCancelPinDialog : AppsExceptionFactory.ErrorCodeSignedbytesIsNull);
                     throw aef.CreateAppsRuntimeException();
@@ -187,7 +187,7 @@ namespace jp.or.telredor.ebidfw.relay.command
             {
                 AppsExceptionFactory aef = new AppsExceptionFactory();
                 aef.SetClassCode(classCode);
-                aef.SetMethodCode(methodCodeFactory.GetCode(methodCode, methodObj));
+                aef.SetMethodCode(methodCodeFactory.GetCode(methodName, methodObj));
                 aef.SetPointCode("03");
                 aef.SetCauseCode(AppsExceptionFactory.ErrorCodeUnknown);
                 aef.SetCause(e);
@@ -209,14 +209,14 @@ namespace jp.or.telredor.ebidfw.relay.command
         public StringValue SignRegist(ShareData argShareData)
         {
             Type[] methodObj = { typeof(ShareData) };
-            string methodCode = "SignRegist";
+            string methodName = "SignRegist";
 
             string[] args = argShareData.Req.GetArgs();
             if (args == null)
             {
                 AppsExceptionFactory aef = new AppsExceptionFactory();
                 aef.SetClassCode(classCode);
-                aef.SetMethodCode(methodCodeFactory.GetCode(methodCode, methodObj));
+                aef.SetMethodCode(methodCodeFactory.GetCode(methodName, methodObj));
                 aef.SetPointCode("01");
                 aef.SetCauseCode(AppsExceptionFactory.ErrorCodeParameterIsNull);
                 throw aef.CreateAppsRuntimeException();
@@ -243,7 +243,7 @@ namespace jp.or.telredor.ebidfw.relay.command
                 {
                     AppsExceptionFactory aef = new AppsExceptionFactory();
                     aef.SetClassCode(classCode);
-                    aef.SetMethodCode(methodCodeFactory.GetCode(methodCode, methodObj));
+                    aef.SetMethodCode(methodCodeFactory.GetCode(methodName, methodObj));
                     aef.SetPointCode("02");
                     aef.SetCauseCode(AppsExceptionFactory.ErrorCodeTargetdataIsNotExist);
                     throw aef.CreateAppsRuntimeException();
@@ -260,7 +260,7 @@ namespace jp.or.telredor.ebidfw.relay.command
             {
                 AppsExceptionFactory aef = new AppsExceptionFactory();
                 aef.SetClassCode(classCode);
-                aef.SetMethodCode(methodCodeFactory.GetCode(methodCode, methodObj));
+                aef.SetMethodCode(methodCodeFactory.GetCode(methodName, methodObj));
                 aef.SetPointCode("03");
                 aef.SetCauseCode(AppsExceptionFactory.ErrorCodeUnknown);
                 aef.SetCause(e);
@@ -285,7 +285,7 @@ namespace jp.or.telredor.ebidfw.relay.command
         public StringValue InputPinNo(ShareData argShareData)
         {
             Type[] methodObj = { typeof(ShareData) };
-            string methodCode = "InputPinNo";
+            string methodName = "InputPinNo";
 
             string[] args = argShareData.Req.GetArgs();
             // This command takes no arguments at all. A non-empty array is rejected just like a
@@ -294,7 +294,7 @@ namespace jp.or.telredor.ebidfw.relay.command
             {
                 AppsExceptionFactory aef = new AppsExceptionFactory();
                 aef.SetClassCode(classCode);
-                aef.SetMethodCode(methodCodeFactory.GetCode(methodCode, methodObj));
+                aef.SetMethodCode(methodCodeFactory.GetCode(methodName, methodObj));
                 aef.SetPointCode("01");
                 aef.SetCauseCode(AppsExceptionFactory.ErrorCodeWrongParameterNumber);
                 throw aef.CreateAppsRuntimeException();
@@ -319,7 +319,7 @@ namespace jp.or.telredor.ebidfw.relay.command
                 argShareData.ClearPinNo();
                 AppsExceptionFactory aef = new AppsExceptionFactory();
                 aef.SetClassCode(classCode);
-                aef.SetMethodCode(methodCodeFactory.GetCode(methodCode, methodObj));
+                aef.SetMethodCode(methodCodeFactory.GetCode(methodName, methodObj));
                 aef.SetPointCode("02");
                 aef.SetCauseCode(AppsExceptionFactory.ErrorCodeCancelPinDialog);
                 throw aef.CreateAppsRuntimeException();
@@ -338,13 +338,13 @@ namespace jp.or.telredor.ebidfw.relay.command
         internal bool IsPinClear(String[] args)
         {
             Type[] methodObj = { typeof(string[]) };
-            string methodCode = "IsPinClear";
+            string methodName = "IsPinClear";
 
             if (args == null)
             {
                 AppsExceptionFactory aef = new AppsExceptionFactory();
                 aef.SetClassCode(classCode);
-                aef.SetMethodCode(methodCodeFactory.GetCode(methodCode, methodObj));
+                aef.SetMethodCode(methodCodeFactory.GetCode(methodName, methodObj));
                 aef.SetPointCode("01");
                 aef.SetCauseCode(AppsExceptionFactory.ErrorCodeParameterIsNull);
                 throw aef.CreateAppsRuntimeException();
@@ -374,7 +374,7 @@ namespace jp.or.telredor.ebidfw.relay.command
             {
                 AppsExceptionFactory aef = new AppsExceptionFactory();
                 aef.SetClassCode(classCode);
-                aef.SetMethodCode(methodCodeFactory.GetCode(methodCode, methodObj));
+                aef.SetMethodCode(methodCodeFactory.GetCode(methodName, methodObj));
                 aef.SetPointCode("02");
                 aef.SetCauseCode(AppsExceptionFactory.ErrorCodeWrongParameterNumber);
                 throw aef.CreateAppsRuntimeException();
