@@ -43,8 +43,8 @@ namespace jp.or.telredor.ebidfw.relay.ui
     /// </summary>
     public class TrayMenu : Component
     {
-        private CacheListConfiguratorPanel cacheListConfiguratorPanelbak;
-        private WhiteList whiteListbak;
+        private CacheListConfiguratorPanel openCacheListPanel;
+        private WhiteList openWhiteList;
 
         private System.ComponentModel.IContainer components;
 
@@ -90,16 +90,16 @@ namespace jp.or.telredor.ebidfw.relay.ui
             if (!WhiteList.WhiteListRun)
             {
                 WhiteList wl = new WhiteList();
-                whiteListbak = wl;
+                openWhiteList = wl;
                 wl.Show();
             }
             else
             {
                 // Setting TopMost and then clearing it brings the window to the front without
                 // leaving it pinned above other windows.
-                whiteListbak.TopMost = true;
-                whiteListbak.Refresh();
-                whiteListbak.TopMost = false;
+                openWhiteList.TopMost = true;
+                openWhiteList.Refresh();
+                openWhiteList.TopMost = false;
             }
         }
 
@@ -138,7 +138,7 @@ namespace jp.or.telredor.ebidfw.relay.ui
             if (!(CacheListConfiguratorPanel.CacheControlRun))
             {
                 CacheListConfiguratorPanel clcp = new CacheListConfiguratorPanel();
-                cacheListConfiguratorPanelbak = clcp;
+                openCacheListPanel = clcp;
                 // The panel decides itself whether it has anything to show; when ShowFlag is false
                 // it stays hidden but is still kept as the open instance.
                 if (clcp.ShowFlag)
@@ -152,9 +152,9 @@ namespace jp.or.telredor.ebidfw.relay.ui
             }
             else
             {
-                cacheListConfiguratorPanelbak.TopMost = true;
-                cacheListConfiguratorPanelbak.Refresh();
-                cacheListConfiguratorPanelbak.TopMost = false;
+                openCacheListPanel.TopMost = true;
+                openCacheListPanel.Refresh();
+                openCacheListPanel.TopMost = false;
             }
         }
 
