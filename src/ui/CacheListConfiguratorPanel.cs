@@ -74,8 +74,7 @@ namespace jp.or.telredor.ebidfw.relay.ui
             columnName.Width = CacheListView.Width - 4;
             columnName.AutoResize(ColumnHeaderAutoResizeStyle.HeaderSize);
  
-            ColumnHeader[] colHeaderRegValue = {columnName };  
-            CacheListView.Columns.AddRange(colHeaderRegValue);
+            CacheListView.Columns.AddRange(new ColumnHeader[] { columnName });
 
             // ウインドウサイズ変更禁止
             MaximumSize = Size;
