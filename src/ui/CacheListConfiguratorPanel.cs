@@ -91,9 +91,9 @@ namespace jp.or.telredor.ebidfw.relay.ui
                 // Resources.CacheDir may contain %VAR% references. A missing folder makes
                 // GetDirectories throw into the catch below.
                 cacheParentPath = System.Environment.ExpandEnvironmentVariables(Resources.CacheDir);
-                DirectoryInfo p_data = new DirectoryInfo(cacheParentPath);
+                DirectoryInfo cacheParent = new DirectoryInfo(cacheParentPath);
                 // foreachでlist.GetDirectories()でディレクトリリスト分ループ
-                foreach (DirectoryInfo di in p_data.GetDirectories())
+                foreach (DirectoryInfo di in cacheParent.GetDirectories())
                 {
                     // Decoding turns every '+' into '%' before unescaping, so a folder named
                     // "a+2Eb" is shown as "a.b". The decoded text is both the list label and the
