@@ -193,7 +193,7 @@ namespace jp.or.telredor.ebidfw.relay.util
             if (argCause is ComponentException) {
                 // A ComponentException's numeric code is zero-padded to five digits, e.g. 27
                 // becomes "00027", and also sets the error level.
-                SetCauseCode(string.Format("{0:D5}", ((ExceptionUtil)(ComponentException)argCause).GetErrorCode()));
+                SetCauseCode(string.Format("{0:D5}", ((ComponentException)argCause).GetErrorCode()));
             }
         }
 
@@ -227,7 +227,7 @@ namespace jp.or.telredor.ebidfw.relay.util
         /// </summary>
         public void SetCauseCode(int argCauseCode)
         {
-            SetCauseCode("" + string.Format("{0:D5}", argCauseCode));
+            SetCauseCode(string.Format("{0:D5}", argCauseCode));
         }
 
         public void SetCauseCode(string argCauseCode)
@@ -304,7 +304,7 @@ namespace jp.or.telredor.ebidfw.relay.util
         private string GetEncryptionMessage(ComponentException argCause, int argMethodType)
         {
             string message = null;
-            int code = ((ExceptionUtil)argCause).GetErrorCode();
+            int code = argCause.GetErrorCode();
 
             if (code == EbEncryptionMessage.ErrorSignature) {
                 if (argMethodType == AppsExceptionFactory.TypeSign) {
