@@ -163,9 +163,9 @@ namespace jp.or.telredor.ebidfw.relay.util
             {
                 algorithmUtils.ValidatePublicDecrypt("RSA", keyLength);
             }
-            catch (Exception e1)
+            catch (Exception e)
             {
-                keyLengthThrowable = e1;
+                keyLengthThrowable = e;
             }
             // The remote servlet is used only when the environment enables it and the certificate
             // is a MOJ certificate; every other certificate is checked locally through the
@@ -174,10 +174,10 @@ namespace jp.or.telredor.ebidfw.relay.util
             {
                 verifyCertResult = CallVerifyServlet(cert, argRandom);
                 resultBuff = verifyCertResult.GetResult();
-                Exception e1 = verifyCertResult.GetThrowable();
-                if (e1 != null)
+                Exception servletThrowable = verifyCertResult.GetThrowable();
+                if (servletThrowable != null)
                 {
-                    throwable = e1;
+                    throwable = servletThrowable;
                 }
             }
             else
@@ -481,11 +481,11 @@ namespace jp.or.telredor.ebidfw.relay.util
             result.Append(LineSeparator);
             result.Append("発行者");
             result.Append(LineSeparator);
-            string buff = certProfile.GetCountryName();
+            string issuerCountryName = certProfile.GetCountryName();
             result.Append("   国：");
-            if (buff != null)
+            if (issuerCountryName != null)
             {
-                result.Append(buff);
+                result.Append(issuerCountryName);
             }
             result.Append(LineSeparator);
             string organization = certProfile.GetOrganizationName();
@@ -542,11 +542,11 @@ namespace jp.or.telredor.ebidfw.relay.util
                 result.Append(subjectCorporateUnitName);
                 result.Append(LineSeparator);
             }
-            var o = certProfile.GetSubjectCommonName();
+            var commonName = certProfile.GetSubjectCommonName();
             result.Append("   職名 or 個人名：");
-            if (o != null)
+            if (commonName != null)
             {
-                result.Append(o);
+                result.Append(commonName);
             }
             result.Append(LineSeparator);
             return result.ToString();
