@@ -88,11 +88,11 @@ namespace jp.or.telredor.ebidfw.relay.exception {
             }
             else {
                 // The cause code is the fourth part of a hyphen-separated ID; "A-B-C-D" gives "D".
-                string[] strArray = errorID.Split('-');
+                string[] parts = errorID.Split('-');
                 // An ID with any other number of parts, or a null ID, gives an empty string rather
                 // than throwing.
-                if (strArray.Length == 4) {
-                    return strArray[3];
+                if (parts.Length == 4) {
+                    return parts[3];
                 }
                 else {
                     return "";
