@@ -78,10 +78,10 @@ namespace jp.or.telredor.ebidfw.relay.util
                 Encoder.Base64Decode(XmlUtils.GetTextData(
                     XmlUtils.SeekElementByTagName(localDocument, TagNameXsltData)))));
             XmlReader source = new XmlNodeReader(sourceDocument);
-            MemoryStream @out = new MemoryStream();
-            XsltTransformer.Transform(xslt, source, @out);
+            MemoryStream output = new MemoryStream();
+            XsltTransformer.Transform(xslt, source, output);
             // The output is decoded as UTF-8, so the stylesheet is expected to write UTF-8.
-            return Encoding.GetEncoding(DefaultEnc).GetString(@out.ToArray());
+            return Encoding.GetEncoding(DefaultEnc).GetString(output.ToArray());
 
         }
     }
