@@ -155,15 +155,15 @@ namespace jp.or.telredor.ebidfw.relay
 					if (addPermission)
 					{
 						//アクセス権の設定
-						FileSystemAccessRule FSAR = new FileSystemAccessRule(
+						FileSystemAccessRule accessRule = new FileSystemAccessRule(
 							new NTAccount(@"Authenticated Users"), // 対象ユーザー
 							FileSystemRights.FullControl, // アカウントのアクセス権
 							InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit, // アクセス許可の継承
 							PropagationFlags.None, // 継承する条件
 							AccessControlType.Allow); //  Access control type (allow/deny)
-						DirectorySecurity DS = Directory.GetAccessControl(root + folderName);
-						DS.SetAccessRule(FSAR);
-						Directory.SetAccessControl(root + folderName, DS);
+						DirectorySecurity directorySecurity = Directory.GetAccessControl(root + folderName);
+						directorySecurity.SetAccessRule(accessRule);
+						Directory.SetAccessControl(root + folderName, directorySecurity);
 					}
 				}
 			}
