@@ -26,7 +26,7 @@ namespace jp.or.telredor.ebidfw.relay
 			//
 			InitializeComponent();
 		
-			InitializeComponent2();
+			InitializeComponentForClose();
 			InitializeListView();
 		}
 
@@ -34,7 +34,7 @@ namespace jp.or.telredor.ebidfw.relay
 		/// <summary>
 		/// 初期化補助
 		/// </summary>
-		void InitializeComponent2()
+		void InitializeComponentForClose()
 		{
 			SuspendLayout();
 			FormClosing += new FormClosingEventHandler(WhiteListFormClosing);
