@@ -57,11 +57,11 @@ namespace jp.or.telredor.ebidfw.relay
 			this.columnName.Text = "許可されたサイトのURL";
 			this.columnName.Width = -1;
 			// 順に追加
-			var colmn = new ColumnHeader[] {
+			var columns = new ColumnHeader[] {
 							this.columnName
 		
 						};
-			this.whitelistView.Columns.AddRange(colmn);
+			this.whitelistView.Columns.AddRange(columns);
 			
 			// Fixing both limits to the current size stops the form being resized.
 			this.MaximumSize = Size;
