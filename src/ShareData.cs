@@ -505,9 +505,9 @@ private MethodCodeFactroy methodCodeFactory = jp.co.caltetix.ome.component.utili
                     try
                     {
                         this.environmentDataAccess = GetEnvironmentDataAccess();
-                        string ubnVl = environmentDataAccess.GetEnvironment(UseDefaultNamespace, "false");
-                        CoreRelay.logger.Info(UseDefaultNamespace + " : " + ubnVl);
-                        if (ubnVl.ToLower().Equals("true"))
+                        string useDefaultNamespaceValue = environmentDataAccess.GetEnvironment(UseDefaultNamespace, "false");
+                        CoreRelay.logger.Info(UseDefaultNamespace + " : " + useDefaultNamespaceValue);
+                        if (useDefaultNamespaceValue.ToLower().Equals("true"))
                         {
                             _flg = true;
                         }
