@@ -112,7 +112,7 @@ namespace jp.or.telredor.ebidfw.relay
                             CommandExecutor commandExecutor = new CommandExecutor();
                             commandExecutor.Execute(shareData);
                         }
-                        catch (Exception ex2)
+                        catch (Exception ex)
                         {
                             // Unknonwn error
                             Error responseUnknownErr = new Error();
@@ -120,7 +120,7 @@ namespace jp.or.telredor.ebidfw.relay
                             // Error with an empty code, so the page always gets an answer.
                             responseUnknownErr.SetCode("");
                             shareData.Ret = responseUnknownErr;
-                            CoreRelay.logger.Error(ex2.Message, ex2);
+                            CoreRelay.logger.Error(ex.Message, ex);
                         }
                         // Response
                         socket.Send(shareData.Ret.JsonEncode());
