@@ -39,7 +39,7 @@ namespace jp.or.telredor.ebidfw.relay
             ILog logger = LogManager.GetLogger(typeof(FleckLog));
             // Routes Fleck's own log output into log4net; levels other than Debug, Error and Warn
             // are logged as Info.
-            FleckLog.LogAction = ((Action<LogLevel, string, Exception>)((level, message, ex) =>
+            FleckLog.LogAction = (level, message, ex) =>
             {
                 switch (level)
                 {
@@ -56,7 +56,7 @@ namespace jp.or.telredor.ebidfw.relay
                         logger.Info(message, ex);
                         break;
                 }
-            }));
+            };
             try
             {
                 // Port 0 lets the OS pick a free port; the chosen one is read back from
